@@ -1,0 +1,40 @@
+using System;
+
+namespace MiriDor.models;
+
+// 下次激活信息
+public class GetEmpower
+{
+    // 授权订单ID
+    public long EmpowerId { get; set; }
+
+    // 套餐到期时间
+    public DateTime EmpowerExpire { get; set; }
+
+    // 线路类型，0默认、1指定
+    public int LineType { get; set; }
+
+    // 线路地区_省份代码
+    public string LineProvince { get; set; }
+
+    // 线路地区_市代码
+    public string LineCity { get; set; }
+
+    // 线路地区_区代码
+    public string LineRegion { get; set; }
+
+    // 线路地区_省份名称
+    public string LineProvinceName { get; set; }
+
+    // 线路地区_市名称
+    public string LineCityName { get; set; }
+
+    // 线路地区_区名称
+    public string LineRegionName { get; set; }
+
+    // 线路地区_区状态
+    public int LineRegionState { get; set; }
+
+    // 窗口数量限制
+    public int WindowLimit { get; set; }
+}
