@@ -161,6 +161,7 @@ namespace MiriDor
         public static bool disableAllNotice = false;                    //关闭所有通知
         public static string openVpnProtoMode = "tcp";                  //openvpn传输协议 tcp udp
         public static string ProxyMode = "process";                     //代理模式 global 全局 process 指定进程
+        public static string ApiServerAddress = "";                     //API后台地址 如 http://127.0.0.1:18121，为空时远程获取
 
         //需要写到配置文件的变量
         /*
@@ -419,6 +420,7 @@ namespace MiriDor
                 enableAutoSwitch = GetBoolean("EnableAutoSwitch", false);
                 autoSwitchTimer = GetInt("AutoSwitchTimer",5);
                 disableAllNotice = GetBoolean("DisableAllNotice", false);
+                ApiServerAddress = GetString("ApiServerAddress");
 
                 SetBoolear("EnableDisableLocal", enableDisableLocal);
 

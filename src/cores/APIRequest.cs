@@ -26,6 +26,8 @@ namespace MiriDor.cores
         //获取API后台地址
         private static String GetBaseUri()
         {
+            if (CoreConfig.ApiServerAddress != "") return CoreConfig.ApiServerAddress;
+
             //检测已缓存的地址是否可连接
             if (BaseUri != "")
             {

@@ -126,7 +126,7 @@ public class GridNodeInfo : INotifyPropertyChanged
                         String switchMessage = "";
                         // The row itself is passed, so any change switchNode makes shows up on
                         // this same instance.
-                        MiriDor.cores.CoreRun.RunPage.switchNode(this, ref switchMessage, false);
+                        CoreRun.RunPage.switchNode(this, ref switchMessage, false);
                         CoreLogHelper.Output($"检测到行[{this.RowIndex}]节点IP[{this.NodeIpAddressCover}]网络异常，执行切换", $"NodeNetworkCheckThread.failed", false);
                     }
                 }

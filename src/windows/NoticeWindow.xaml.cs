@@ -15,9 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using MiriDor.http;
 using System.Windows.Threading;
-using MiriDor.controls;
 
 namespace MiriDor.windows
 {

@@ -19,6 +19,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using MiriDor.cores;
 using MiriDor.models;
+using static MoreLinq.Extensions.DistinctByExtension;
 
 namespace MiriDor.windows
 {
