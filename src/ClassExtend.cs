@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Interop;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace MiriDor
 {
@@ -56,7 +55,7 @@ namespace MiriDor
 
         public static string JsonToString(this object pObject)
         {
-            return JsonConvert.SerializeObject(pObject);
+            return CoreHelper.JsonToString(pObject);
         }
 
         public static string MD5(this string pValue, bool pKeepHashed = true)
@@ -106,10 +105,7 @@ namespace MiriDor
         {
             try
             {
-                if (pJson == null) return default(T);
-                if (pJson is string) return JsonConvert.DeserializeObject<T>((string)pJson);
-                if (pJson is JToken) return ((JToken)pJson).ToObject<T>();
-                return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(pJson));
+                return CoreHelper.JsonToObject<T>(pJson);
             }
             catch
             {

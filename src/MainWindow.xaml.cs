@@ -733,6 +733,7 @@ namespace MiriDor
             // A non-zero result and any exception both end here with the failure alert.
             Dispatcher.Invoke(() =>
 			{
+				HideProgressMessage("");
 				CoreMessageHelper.Alert("删除操作失败，请重新尝试\r\n或通过用户中心进行删除操作", "无虑包机");
             });
 

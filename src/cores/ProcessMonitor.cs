@@ -316,17 +316,6 @@ namespace MiriDor.cores
         }
 
         /// <summary>
-        /// 是否已记录（监控中）
-        /// </summary>
-        public static bool Contains(string pUniqueId)
-        {
-            lock (_listLock)
-            {
-                return pUniqueId != null && _list.ContainsKey(pUniqueId);
-            }
-        }
-
-        /// <summary>
         /// 当前进程组数量
         /// </summary>
         public static int GetGroupCount()
@@ -640,7 +629,6 @@ namespace MiriDor.cores
                 {
                     ProcessRule _rule = MatchRule(_item.Name, _rules, _excludes, _enableExclude);
                     if (_rule == ProcessRule.Exclude) continue;
-                    if (_rule == ProcessRule.None && !HasTrackedParent(_item)) continue;
 
                     ProcessInfo _process = new ProcessInfo
                     {
@@ -650,12 +638,7 @@ namespace MiriDor.cores
                         CreateTime = _item.CreateTime,
                         UniqueId = _item.UniqueId
                     };
-                    if (_snapshot.Values.FirstOrDefault(w => w.Id == _item.ParentId && w.CreateTime <= _item.CreateTime) is ProcessSnapshot _parent)
-                    {
-                        _process.ParentName = _parent.Name;
-                        _process.ParentCreateTime = _parent.CreateTime;
-                        _process.ParentUniqueId = _parent.UniqueId;
-                    }
+                    if (_rule == ProcessRule.None && !HasTrackedParent(_process)) continue;
                     try
                     {
                         _process.Current = Process.GetProcessById(_item.Id);
@@ -677,11 +660,11 @@ namespace MiriDor.cores
             }
         }
 
-        private static bool HasTrackedParent(ProcessSnapshot pItem)
+        private static bool HasTrackedParent(ProcessInfo pProcess)
         {
             lock (_listLock)
             {
-                return _list.Values.Any(w => w.Id == pItem.ParentId && w.CreateTime <= pItem.CreateTime);
+                return FindParent(pProcess) != null;
             }
         }
 
