@@ -266,7 +266,8 @@ namespace MiriDor
         }
 
         /// <summary>
-        /// 网络修复: clears the proxy driver's state, resets Winsock and flushes the DNS cache.
+        /// 网络修复: clears the proxy driver's state, resets Winsock and flushes the DNS cache. The
+        /// driver is installed again only at the next start, so the alert asks for a restart.
         /// </summary>
         public static void ResetNetwork()
         {
@@ -280,7 +281,7 @@ namespace MiriDor
                     info.UseShellExecute = false;
                     Process.Start(info).WaitForExit(10000);
                 }
-                CoreMessageHelper.Alert("网络修复完成\r\n如仍无法上网请重新启动电脑", "无虑包机");
+                CoreMessageHelper.Alert("网络修复完成\r\n请重新启动客户端，如仍无法上网请重新启动电脑", "无虑包机");
             }
             catch (Exception ex)
             {
@@ -290,17 +291,17 @@ namespace MiriDor
         }
 
         /// <summary>
-        /// Fills a licence row's display texts from its raw values: expiry, state (paused, expired
-        /// or in use) with its colour, window limit and whether this device holds it.
+        /// Fills a licence row's display texts from its raw values: expiry, state (not yet
+        /// activated, expired or activated) with its colour, window limit and whether this device holds it.
         /// </summary>
         public static void ParseEmpowerData(ref EmpowerInfoV1 pData)
         {
             bool expired = pData.Expire <= DateTime.Now.AddSeconds(APIRequest.ServerTimeDiff);
             pData.ExpireShow = ExpireConvert(pData.Expire);
             pData.ExpireTimeShow = pData.Expire.ToString("yyyy-MM-dd HH:mm:ss");
-            if (pData.State == 1)
+            if (pData.State == 0)
             {
-                pData.StateShow = "已暂停";
+                pData.StateShow = "待开通";
                 pData.StateColor = "#F59E0B";
             }
             else if (expired)
@@ -310,7 +311,7 @@ namespace MiriDor
             }
             else
             {
-                pData.StateShow = "正常";
+                pData.StateShow = "已开通";
                 pData.StateColor = "#10B981";
             }
             pData.WindowLimitShow = ClassExtend.TryFormat("{0}个窗口", pData.WindowLimit);

@@ -48,6 +48,9 @@ namespace MiriDor
         /// </summary>
         public static void Mini()
         {
+            // Exiting closes the main window, whose Closing handler would otherwise bring the tray
+            // icon back after Exit hid it.
+            if (IsExitProgram) return;
             Invoke(() =>
             {
                 MainWindow.ShowInTaskbar = false;

@@ -1,7 +1,8 @@
 /*
  * Holds the licensed proxy nodes (DataList, filled in order by the run page after GetNodes) and
  * the rows of the run page grid (GridList, one row per proxied process group with its node).
- * FindUse hands out a free node as a new grid row and counts it as used at once;
+ * FindUse hands out a free node as a new grid row and counts it as used at once, and the row's
+ * Ping shows its latency when a ping of it completes;
  * UpdateNodeAllotCount recounts a node from the rows that still use it, so that each node's
  * AllotCount always equals the number of grid rows on it.
  */
@@ -9,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net.NetworkInformation;
 using MiriDor.models;
 
 namespace MiriDor.cores
@@ -35,23 +37,13 @@ namespace MiriDor.cores
         /// 上次分配的节点在DataList中的位置，-1为尚未分配
         /// </summary>
         private static int _lastIndex = -1;
-
-        private static readonly Random _random = new Random();
         #endregion
 
         #region Method
         /// <summary>
-        /// 分配一个空闲节点，按CoreConfig.nodeProxyMode选择
+        /// 分配一个空闲节点（AllotCount为0），取上次分配之后的下一个（循环）；无空闲返回null
         /// </summary>
         public static GridNodeInfo FindUse(bool pFromFirst)
-        {
-            return FindUse(pFromFirst, CoreConfig.nodeProxyMode);
-        }
-
-        /// <summary>
-        /// 分配一个空闲节点（AllotCount为0）："order"取上次分配之后的下一个（循环），"random"随机；无空闲返回null
-        /// </summary>
-        public static GridNodeInfo FindUse(bool pFromFirst, string pMode)
         {
             lock (_dataLock)
             {
@@ -59,23 +51,11 @@ namespace MiriDor.cores
                 if (_count == 0) return null;
 
                 int _index = -1;
-                if (pMode == "random")
+                int _start = (pFromFirst || _lastIndex < 0) ? 0 : (_lastIndex + 1) % _count;
+                for (int n = 0; n < _count; n++)
                 {
-                    List<int> _free = new List<int>();
-                    for (int i = 0; i < _count; i++)
-                    {
-                        if (DataList[i] != null && DataList[i].AllotCount == 0) _free.Add(i);
-                    }
-                    if (_free.Count > 0) _index = _free[_random.Next(_free.Count)];
-                }
-                else
-                {
-                    int _start = (pFromFirst || _lastIndex < 0) ? 0 : (_lastIndex + 1) % _count;
-                    for (int n = 0; n < _count; n++)
-                    {
-                        int i = (_start + n) % _count;
-                        if (DataList[i] != null && DataList[i].AllotCount == 0) { _index = i; break; }
-                    }
+                    int i = (_start + n) % _count;
+                    if (DataList[i] != null && DataList[i].AllotCount == 0) { _index = i; break; }
                 }
                 if (_index < 0) return null;
 
@@ -84,7 +64,7 @@ namespace MiriDor.cores
                 _node.AllotCount++;
                 _node.RunState = true;
 
-                return new GridNodeInfo
+                GridNodeInfo _row = new GridNodeInfo
                 {
                     AllotId = _node.AllotId,
                     RowIndex = _node.RowIndex,
@@ -102,7 +82,27 @@ namespace MiriDor.cores
                     TotalFlow = "0B",
                     LastSwitchTime = DateTime.MinValue
                 };
+                _row.Ping.PingCompleted += PingCompleted;
+                return _row;
             }
+        }
+
+        /// <summary>
+        /// 节点行Ping完成（UserState为该行）：延迟写入LastPing与PingShow，在UI线程刷新该行
+        /// </summary>
+        private static void PingCompleted(object sender, PingCompletedEventArgs e)
+        {
+            GridNodeInfo _row = (GridNodeInfo)e.UserState;
+            if (e.Error == null && !e.Cancelled && e.Reply.Status == IPStatus.Success)
+            {
+                _row.LastPing = (int)e.Reply.RoundtripTime;
+                _row.PingShow = _row.LastPing + "ms";
+            }
+            else
+            {
+                _row.PingShow = "超时";
+            }
+            CoreRun.RunPage.Dispatcher.Invoke(new Action(_row.SetPropertyChanged));
         }
 
         /// <summary>

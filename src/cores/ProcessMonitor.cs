@@ -3,13 +3,15 @@
  * lists every process once a second (WMI Win32_Process: id, parent id, name, creation time; the
  * "enumeration" monitor, the only one there is). Processes already running when the nodes become
  * ready are left alone; each later process is decided once by MatchRule and, when proxied, either
- * starts a new group on a free node (a new grid row) or joins its parent's group. When every
+ * starts a new group on a free node (a new grid row) or joins its parent's group. In the global
+ * proxy mode (CoreConfig.ProxyMode "global") MatchGlobalRule decides instead, from
+ * CoreConfig.globalProxyProcessNameList, and all those processes share one group. When every
  * process of a group has exited, its row is removed and its node counted free again.
  *
- * The rule decision (MatchRule) and the group and flow bookkeeping (AddProcess, RemoveProcess,
- * the Update/Get methods) use only plain arguments and the private list, so they run without a
- * window; everything that touches CoreRun, the dispatcher, the driver or the log is in the thread
- * loop and the Apply methods.
+ * The rule decisions (MatchRule, MatchGlobalRule) and the group and flow bookkeeping (AddProcess,
+ * RemoveProcess, the Update/Get methods) use only plain arguments and the private list, so they run
+ * without a window; everything that touches CoreRun, the dispatcher, the driver or the log is in
+ * the thread loop and the Apply methods.
  */
 using System;
 using System.Collections.Generic;
@@ -83,6 +85,11 @@ namespace MiriDor.cores
         /// 进程组ID种子
         /// </summary>
         private static int _groupIdSeed = 0;
+
+        /// <summary>
+        /// 全局代理模式的进程组ID，0为尚无
+        /// </summary>
+        private static int _globalGroupId = 0;
 
         /// <summary>
         /// 已判断过的进程UniqueId（仅监控线程使用）
@@ -179,6 +186,16 @@ namespace MiriDor.cores
         }
 
         /// <summary>
+        /// 全局代理模式的规则：pNameList（CoreConfig.globalProxyProcessNameList）中的"*"为所有进程，否则为逗号分隔的
+        /// 进程名，列出的进程按Proxy处理，排除列表仍然有效。
+        /// </summary>
+        public static ProcessRule MatchGlobalRule(string pProcessName, string pNameList, IList<string> pExcludeList, bool pEnableExclude)
+        {
+            List<string> _names = CoreHelper.ProcessRuleParse(pNameList).Select(s => s == "*" ? pProcessName : s).ToList();
+            return MatchRule(pProcessName, _names, pExcludeList, pEnableExclude);
+        }
+
+        /// <summary>
         /// 进程名统一：去空白，小写，去掉".exe"
         /// </summary>
         private static string NormalizeName(string pName)
@@ -202,9 +219,10 @@ namespace MiriDor.cores
         /// <summary>
         /// 记录一个新进程。pProcess需已填好Id、Name、ParentId、CreateTime、UniqueId（ParentCreateTime可选）。
         /// 父进程为已记录的进程（同ID且创建时间不晚于它）时加入父进程组；Proxy规则且无父进程组时，
-        /// 在组数小于pWindowLimit时用pFindNode分配节点新建进程组。返回调用方需要做的处理。
+        /// 在组数小于pWindowLimit时用pFindNode分配节点新建进程组；pGlobal（全局代理模式）时无父进程组的Proxy进程
+        /// 加入唯一的全局进程组，全局进程组不存在时才新建。返回调用方需要做的处理。
         /// </summary>
-        public static ProcessAddResult AddProcess(ProcessInfo pProcess, ProcessRule pRule, bool pProxyChild, int pWindowLimit, Func<GridNodeInfo> pFindNode)
+        public static ProcessAddResult AddProcess(ProcessInfo pProcess, ProcessRule pRule, bool pProxyChild, int pWindowLimit, Func<GridNodeInfo> pFindNode, bool pGlobal = false)
         {
             if (pProcess == null || pRule == ProcessRule.Exclude) return ProcessAddResult.Ignored;
             if (string.IsNullOrEmpty(pProcess.UniqueId)) pProcess.UniqueId = MakeUniqueId(pProcess.Id, pProcess.CreateTime);
@@ -215,6 +233,7 @@ namespace MiriDor.cores
 
                 ProcessInfo _parent = FindParent(pProcess);
                 ProcessInfo _head = _parent == null ? null : FindHead(_parent.GroupId);
+                if (_head == null && pGlobal && pRule == ProcessRule.Proxy) _head = FindHead(_globalGroupId);
 
                 if (_head != null)
                 {
@@ -227,9 +246,9 @@ namespace MiriDor.cores
                     pProcess.NodeInfo = _head.NodeInfo;
                     pProcess.NodeId = _head.NodeInfo != null ? _head.NodeInfo.AllotId : _head.NodeId;
                     pProcess.NodeRowIndex = _head.NodeRowIndex;
-                    pProcess.ParentUniqueId = _parent.UniqueId;
-                    pProcess.ParentName = _parent.Name;
-                    pProcess.ParentCreateTime = _parent.CreateTime;
+                    pProcess.ParentUniqueId = _parent?.UniqueId;
+                    pProcess.ParentName = _parent?.Name;
+                    pProcess.ParentCreateTime = _parent?.CreateTime ?? 0;
                     pProcess.IsGroup = false;
                     pProcess.IsChild = true;
                     pProcess.IsFreed = pRule == ProcessRule.Release;
@@ -251,6 +270,7 @@ namespace MiriDor.cores
 
                 _groupIdSeed++;
                 pProcess.GroupId = _groupIdSeed;
+                if (pGlobal) _globalGroupId = _groupIdSeed;
                 pProcess.GroupInfo = pProcess;
                 pProcess.NodeInfo = _row;
                 pProcess.NodeId = _row.AllotId;
@@ -478,14 +498,14 @@ namespace MiriDor.cores
 
         #region Proxy / Exit
         /// <summary>
-        /// 进程组切换节点后重新设置代理（已释放的进程除外）
+        /// 进程组切换节点后重新设置代理（已释放的进程与暂停代理的行除外）
         /// </summary>
         public static void UpdateGroupProxy(int pGroupId, string pIpAddress, int pSocks5Port, string pAccount, string pPassword)
         {
             foreach (ProcessInfo _process in GetGroupProcesss(pGroupId))
             {
                 if (_process.NodeInfo != null) _process.NodeId = _process.NodeInfo.AllotId;
-                if (_process.IsFreed) continue;
+                if (_process.IsFreed || (_process.NodeInfo != null && _process.NodeInfo.SetTempNotProxy)) continue;
                 try
                 {
                     Drive.AddProxy(_process.Id, pIpAddress, pSocks5Port, pAccount, pPassword);
@@ -621,13 +641,15 @@ namespace MiriDor.cores
             List<string> _rules = CopyList(CoreRun.ProcessRuleList);
             List<string> _excludes = CopyList(CoreConfig.ProcessExcludeList);
             bool _enableExclude = CoreConfig.enableProcessExclude;
+            bool _global = CoreConfig.ProxyMode == "global";
+            string _globalNames = CoreConfig.globalProxyProcessNameList;
 
             foreach (ProcessSnapshot _item in _news)
             {
                 _seen.Add(_item.UniqueId);
                 try
                 {
-                    ProcessRule _rule = MatchRule(_item.Name, _rules, _excludes, _enableExclude);
+                    ProcessRule _rule = _global ? MatchGlobalRule(_item.Name, _globalNames, _excludes, _enableExclude) : MatchRule(_item.Name, _rules, _excludes, _enableExclude);
                     if (_rule == ProcessRule.Exclude) continue;
 
                     ProcessInfo _process = new ProcessInfo
@@ -650,7 +672,7 @@ namespace MiriDor.cores
                     }
 
                     ProcessAddResult _result = AddProcess(_process, _rule, CoreConfig.enableProxyChildProcess, CoreConfig.userWindowLimit,
-                        () => NodeManage.FindUse(CoreConfig.nodeProxyModeFirst));
+                        () => NodeManage.FindUse(CoreConfig.nodeProxyModeFirst), _global);
                     ApplyAdd(_process, _result);
                 }
                 catch (Exception ex)
@@ -712,6 +734,7 @@ namespace MiriDor.cores
                         CoreRun.RunPage.HidePanelReady();
                         if (CoreConfig.userEmpowerItem == "simulator") pProcess.GetSimulatorWindow();
                         else pProcess.GetWindowTitle();
+                        if (CoreConfig.enableNodePing) _row.Ping.SendAsync(_row.NodeIpAddress, 1000, _row);
                         CoreLogHelper.Output("代理进程[{0}:{1}]组[{2}]节点[{3}]".TryFormat(pProcess.Name, pProcess.Id, pProcess.GroupId, _row.NodeIpAddressCover), "ProcessMonitor");
                         break;
                     }

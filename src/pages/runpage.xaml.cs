@@ -1234,6 +1234,7 @@ namespace MiriDor.pages
 
                     pGrid.LastSwitchTime = DateTime.Now;
                     pGrid.AllotId = _newgrid.AllotId;
+                    pGrid.RowIndex = _newgrid.RowIndex;
                     pGrid.RegionName = _newgrid.RegionName;
                     pGrid.RegionNumber = _newgrid.RegionNumber;
                     pGrid.NodeNumber = _newgrid.NodeNumber;
@@ -1245,7 +1246,8 @@ namespace MiriDor.pages
                     pGrid.NodePassword = _newgrid.NodePassword;
                     pGrid.PingShow = "切换";
                     // The ping uses a 1000 ms timeout and passes the row as the user token, and
-                    // the delay column shows "切换" until it completes.
+                    // the delay column shows "切换" until NodeManage's PingCompleted handler shows
+                    // the result and refreshes the row.
                     pGrid.Ping.SendAsync(pGrid.NodeIpAddress, 1000, pGrid);
 
 
@@ -1273,8 +1275,8 @@ namespace MiriDor.pages
         }
 
         /// <summary>
-        /// Switches the selected row's IP, subject to the 60-second limit, and clears its paused
-        /// flag on success; errors appear in an alert.
+        /// Switches the selected row's IP, subject to the 60-second limit, and resumes a paused
+        /// row on success; errors appear in an alert.
         /// </summary>
         private void menu_process_switch_Click(object sender, RoutedEventArgs e)
         {
@@ -1288,8 +1290,13 @@ namespace MiriDor.pages
                     string _message = "";
                     if (switchNode(_grid, ref _message))
                     {
-                        // Clearing the flag makes the context menu show "暂停代理" again for this row.
-                        _grid.SetTempNotProxy = false;
+                        // A paused row is resumed on its new node (switchNode leaves it unproxied),
+                        // and the context menu shows "暂停代理" again for this row.
+                        if (_grid.SetTempNotProxy)
+                        {
+                            _grid.SetTempNotProxy = false;
+                            ProcessMonitor.UpdateGroupProxy(_grid.ProcessGroupId, _grid.NodeIpAddress, _grid.NodeSocks5Port, _grid.NodeAccount, _grid.NodePassword);
+                        }
                     }
                     else
                     {
@@ -1546,7 +1553,7 @@ namespace MiriDor.pages
         /// <summary>
         /// Toggles proxying for the selected row's process group: when active, asks for
         /// confirmation and removes each process's driver proxy; when paused, re-adds each
-        /// process's proxy from its own node info.
+        /// process's proxy from its own node info, except for released (f::) processes.
         /// </summary>
         private void menu_process_set_proxy_Click(object sender, RoutedEventArgs e)
         {
@@ -1566,10 +1573,10 @@ namespace MiriDor.pages
                     foreach (var proc in _procs)
                     {
                         // The flag still holds the state before this click, so true here means the
-                        // group is paused and is being resumed.
+                        // group is paused and is being resumed; processes released by f:: stay so.
                         if (_grid.SetTempNotProxy)
                         {
-                            Drive.AddProxy(proc.Id, proc.NodeInfo.NodeIpAddress, proc.NodeInfo.NodeSocks5Port, proc.NodeInfo.NodeAccount, proc.NodeInfo.NodePassword);
+                            if (!proc.IsFreed) Drive.AddProxy(proc.Id, proc.NodeInfo.NodeIpAddress, proc.NodeInfo.NodeSocks5Port, proc.NodeInfo.NodeAccount, proc.NodeInfo.NodePassword);
                         }
                         else
                         {

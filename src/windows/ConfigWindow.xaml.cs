@@ -2,7 +2,8 @@
  * Settings window: section buttons on the left, the settings in a scrolling panel on the right.
  * A section button scrolls the panel to its section, and scrolling marks the button of the section
  * in view. Each control shows the current CoreConfig value when the window loads; every change sets
- * the CoreConfig field and writes it to config.ini at once, under the key CoreConfig.Read reads.
+ * the CoreConfig field and writes it to config.ini at once, under the key CoreConfig.Read reads;
+ * the protocol is only written, since the driver in use changes at the next start.
  */
 using System;
 using System.Collections.Generic;
@@ -26,10 +27,11 @@ namespace MiriDor.windows
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            //读取当前配置
-            radio_protocol_v5.IsChecked = CoreConfig.proxyProtocolMode == "v5";
-            radio_protocol_v4.IsChecked = CoreConfig.proxyProtocolMode == "v4";
-            radio_protocol_lsp.IsChecked = CoreConfig.proxyProtocolMode == "lsp";
+            //读取当前配置（代理协议为下次启动使用的协议）
+            string protocol = CoreConfig.GetString("ProxyProtocolMode", CoreConfig.proxyProtocolMode).ToLower();
+            radio_protocol_v5.IsChecked = protocol == "v5";
+            radio_protocol_v4.IsChecked = protocol == "v4";
+            radio_protocol_lsp.IsChecked = protocol == "lsp";
             checkbox_udp_proxy.IsChecked = CoreConfig.enableUDPProxy;
             radio_mode_process.IsChecked = CoreConfig.ProxyMode != "global";
             radio_mode_global.IsChecked = CoreConfig.ProxyMode == "global";
@@ -112,9 +114,10 @@ namespace MiriDor.windows
 
         private void radio_protocol_Click(object sender, RoutedEventArgs e)
         {
+            // Only config.ini changes: the driver in use, and CoreConfig.proxyProtocolMode with it,
+            // stay as they are until the next start.
             string mode = ((FrameworkElement)sender).Tag.ToString();
-            if (mode == CoreConfig.proxyProtocolMode) return;
-            CoreConfig.proxyProtocolMode = mode;
+            if (mode == CoreConfig.GetString("ProxyProtocolMode", CoreConfig.proxyProtocolMode).ToLower()) return;
             CoreConfig.SetString("ProxyProtocolMode", mode);
             CoreMessageHelper.Alert("代理协议已修改，下次启动客户端时生效", "无虑包机");
         }
@@ -170,6 +173,7 @@ namespace MiriDor.windows
         {
             CoreConfig.enableAutoSwitch = checkbox_auto_switch.IsChecked == true;
             CoreConfig.SetBoolear("EnableAutoSwitch", CoreConfig.enableAutoSwitch);
+            if (CoreConfig.enableAutoSwitch && CoreRun.RunPage != null) CoreRun.RunPage.StartAutoSwitch();
         }
 
         private void edit_auto_switch_timer_LostFocus(object sender, RoutedEventArgs e)

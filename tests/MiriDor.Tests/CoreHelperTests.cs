@@ -54,20 +54,20 @@ namespace MiriDor.Tests
         [Fact]
         public void EmpowerRowsShowStateFromTheirValues()
         {
-            EmpowerInfoV1 paused = new EmpowerInfoV1 { State = 1, Expire = DateTime.Now.AddDays(3), WindowLimit = 5, IsCurrentDevice = 1 };
-            CoreHelper.ParseEmpowerData(ref paused);
-            Assert.Equal("已暂停", paused.StateShow);
-            Assert.Equal("5个窗口", paused.WindowLimitShow);
-            Assert.Equal("本机", paused.IsCurrentDeviceShow);
+            EmpowerInfoV1 waiting = new EmpowerInfoV1 { State = 0, Expire = DateTime.Now.AddDays(-3), WindowLimit = 5, IsCurrentDevice = 1 };
+            CoreHelper.ParseEmpowerData(ref waiting);
+            Assert.Equal("待开通", waiting.StateShow);
+            Assert.Equal("5个窗口", waiting.WindowLimitShow);
+            Assert.Equal("本机", waiting.IsCurrentDeviceShow);
 
-            EmpowerInfoV1 expired = new EmpowerInfoV1 { Expire = DateTime.Now.AddDays(-1) };
+            EmpowerInfoV1 expired = new EmpowerInfoV1 { State = 1, Expire = DateTime.Now.AddDays(-1) };
             CoreHelper.ParseEmpowerData(ref expired);
             Assert.Equal("已过期", expired.StateShow);
             Assert.Equal("", expired.IsCurrentDeviceShow);
 
-            EmpowerInfoV1 running = new EmpowerInfoV1 { Expire = DateTime.Now.AddDays(1) };
-            CoreHelper.ParseEmpowerData(ref running);
-            Assert.Equal("正常", running.StateShow);
+            EmpowerInfoV1 activated = new EmpowerInfoV1 { State = 1, Expire = DateTime.Now.AddDays(1) };
+            CoreHelper.ParseEmpowerData(ref activated);
+            Assert.Equal("已开通", activated.StateShow);
         }
 
         [Fact]

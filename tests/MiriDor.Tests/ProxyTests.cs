@@ -29,27 +29,26 @@ namespace MiriDor.Tests
         [Fact]
         public void FindUseHandsOutFreeNodesInOrderUntilNoneIsLeft()
         {
-            Assert.Equal(100, NodeManage.FindUse(true, "order").AllotId);
-            Assert.Equal(101, NodeManage.FindUse(false, "order").AllotId);
-            Assert.Equal(102, NodeManage.FindUse(true, "order").AllotId);
-            Assert.Null(NodeManage.FindUse(true, "order"));
-            Assert.Null(NodeManage.FindUse(true, "random"));
+            Assert.Equal(100, NodeManage.FindUse(true).AllotId);
+            Assert.Equal(101, NodeManage.FindUse(false).AllotId);
+            Assert.Equal(102, NodeManage.FindUse(true).AllotId);
+            Assert.Null(NodeManage.FindUse(true));
             Assert.All(NodeManage.DataList, n => Assert.Equal(1, n.AllotCount));
         }
 
         [Fact]
         public void NodeCountFollowsTheRowsThatUseIt()
         {
-            GridNodeInfo row = NodeManage.FindUse(true, "order");
+            GridNodeInfo row = NodeManage.FindUse(true);
             NodeManage.GridList.Add(row);
-            GridNodeInfo free = NodeManage.FindUse(false, "order");
+            GridNodeInfo free = NodeManage.FindUse(false);
 
             // A switch moves the row to the new node, then recounts the old one.
             row.AllotId = free.AllotId;
             NodeManage.UpdateNodeAllotCount(100);
             Assert.Equal(0, NodeManage.DataList[0].AllotCount);
             Assert.False(NodeManage.DataList[0].RunState);
-            Assert.Equal(100, NodeManage.FindUse(true, "order").AllotId);
+            Assert.Equal(100, NodeManage.FindUse(true).AllotId);
 
             NodeManage.GridList.Remove(row);
             NodeManage.UpdateNodeAllotCount(101);
@@ -69,9 +68,27 @@ namespace MiriDor.Tests
         }
 
         [Fact]
+        public void GlobalModeProxiesTheListedProcessesOnOneRow()
+        {
+            List<string> excludes = new List<string> { "updater.exe" };
+            Assert.Equal(ProcessRule.Proxy, ProcessMonitor.MatchGlobalRule("notepad.exe", "*", excludes, true));
+            Assert.Equal(ProcessRule.Exclude, ProcessMonitor.MatchGlobalRule("updater.exe", "*", excludes, true));
+            Assert.Equal(ProcessRule.Proxy, ProcessMonitor.MatchGlobalRule("Chat.exe", "game.exe, chat.exe", excludes, true));
+            Assert.Equal(ProcessRule.None, ProcessMonitor.MatchGlobalRule("notepad.exe", "game.exe, chat.exe", excludes, true));
+
+            // Unrelated processes: the first takes a node, the next joins its group.
+            System.Func<GridNodeInfo> findNode = () => NodeManage.FindUse(true);
+            ProcessInfo first = Process(30, "notepad.exe"), second = Process(40, "chat.exe", 2);
+            Assert.Equal(ProcessAddResult.NewGroup, ProcessMonitor.AddProcess(first, ProcessRule.Proxy, false, 1, findNode, true));
+            Assert.Equal(ProcessAddResult.Joined, ProcessMonitor.AddProcess(second, ProcessRule.Proxy, false, 1, findNode, true));
+            Assert.Same(first.NodeInfo, second.NodeInfo);
+            Assert.Equal(2, first.NodeInfo.ProcessCount);
+        }
+
+        [Fact]
         public void GroupsTakeANodeGatherChildrenAndEndWithTheirLastProcess()
         {
-            System.Func<GridNodeInfo> findNode = () => NodeManage.FindUse(true, "order");
+            System.Func<GridNodeInfo> findNode = () => NodeManage.FindUse(true);
             ProcessInfo head = Process(10, "game.exe");
             Assert.Equal(ProcessAddResult.NewGroup, ProcessMonitor.AddProcess(head, ProcessRule.Proxy, true, 1, findNode));
             GridNodeInfo row = head.NodeInfo;
