@@ -162,6 +162,7 @@ namespace MiriDor
         public static string openVpnProtoMode = "tcp";                  //openvpn传输协议 tcp udp
         public static string ProxyMode = "process";                     //代理模式 global 全局 process 指定进程
         public static string ApiServerAddress = "";                     //API后台地址 如 http://127.0.0.1:18121，为空时远程获取
+        public static string UserServerAddress = "";                    //注册服务地址 如 http://127.0.0.1:18121，为空时用官方地址
 
         //需要写到配置文件的变量
         /*
@@ -421,6 +422,7 @@ namespace MiriDor
                 autoSwitchTimer = GetInt("AutoSwitchTimer",5);
                 disableAllNotice = GetBoolean("DisableAllNotice", false);
                 ApiServerAddress = GetString("ApiServerAddress");
+                UserServerAddress = GetString("UserServerAddress");
 
                 SetBoolear("EnableDisableLocal", enableDisableLocal);
 

@@ -54,6 +54,9 @@ namespace MiriDor.pages
         //提交的线程尝试时间
         private int submitPostTry = 0;
 
+        //注册服务地址，config.ini 的 UserServerAddress 为空时用官方地址
+        private static string UserServer => CoreConfig.UserServerAddress != "" ? CoreConfig.UserServerAddress : "https://api.elberex.example";
+
         //创建
         public RegPage()
         {
@@ -99,7 +102,7 @@ namespace MiriDor.pages
                     {
                         // The session id is escaped so that any character in it stays part of a
                         // single query value.
-                        string result = WebClientObject.DownloadString("https://api.elberex.example/AgentInfor/GetAgentInforBySession?AgentSessionId=" + Uri.EscapeDataString(CoreConfig.agentSessionId));
+                        string result = WebClientObject.DownloadString(UserServer + "/AgentInfor/GetAgentInforBySession?AgentSessionId=" + Uri.EscapeDataString(CoreConfig.agentSessionId));
                         Dictionary<string, object> resultJson = CoreHelper.JsonToObject<Dictionary<string, object>>(result);
 
                         string agentQQNumber = resultJson["agentQQNumber"].ToString();
@@ -274,7 +277,7 @@ namespace MiriDor.pages
                     // The reply is a JSON object in which result is a status and code is the
                     // token. The send counts as successful only when result is 0 and the token is
                     // non-empty.
-                    string result = WebClientObject.DownloadString("https://api.elberex.example/AgentInfor/SmsByPhone?Phone=" + _username);
+                    string result = WebClientObject.DownloadString(UserServer + "/AgentInfor/SmsByPhone?Phone=" + _username);
                     Dictionary<string, object> resultJson = CoreHelper.JsonToObject<Dictionary<string, object>>(result);
                     int resultInt = resultJson["result"].TryToInt(0);
                     string resultIssue = resultJson["code"].ToString();
@@ -378,7 +381,7 @@ namespace MiriDor.pages
                 };
 
                 string json2 = CoreHelper.JsonToString(formObject);
-                string urlString = "https://api.elberex.example/BasUserInfor/PCUserRegister";
+                string urlString = UserServer + "/BasUserInfor/PCUserRegister";
 
                 try
                 {

@@ -2,6 +2,8 @@
  * ApiServer - a stand-in for the service's API server that this client talks to; NOT the real
  * service. This file: the endpoint handlers, each computing its answer from the in-memory state
  * and the request. It stands for a licence server that always refuses: nothing grants a licence.
+ * It also stands for the sign-up service the registration page calls (plain JSON answers, no
+ * envelope) and for its SMS gateway: the code is printed on the console.
  */
 using System.Globalization;
 using System.Security.Cryptography;
@@ -17,6 +19,7 @@ public class Api
 
     readonly State st;
     readonly Dictionary<string, Func<Dictionary<string, string>, Reply>> routes;
+    readonly Dictionary<string, Func<Dictionary<string, string>, object>> signUp;
 
     public Api(State state)
     {
@@ -47,11 +50,24 @@ public class Api
             ["SaveItemProcessConfig"] = f => WithDevice(f, (s, d) => SaveItemProcessConfig(d, f)),
             ["SaveProcess"] = f => WithDevice(f, (s, d) => { d.ProcessList = Get(f, "processList"); return Done(); }),
         };
+        signUp = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["AgentInfor/GetAgentInforBySession"] = GetAgentInfor,
+            ["AgentInfor/SmsByPhone"] = SmsByPhone,
+            ["BasUserInfor/PCUserRegister"] = PCUserRegister,
+        };
     }
 
     public Reply Handle(string name, Dictionary<string, string> f)
     {
         if (!routes.TryGetValue(name, out var handler)) return new Reply(NotFound, "unknown api", null);
+        lock (st.Lock) return handler(f);
+    }
+
+    /// The sign-up service's answer for that path, or null when the path is not one of its own.
+    public object HandleSignUp(string path, Dictionary<string, string> f)
+    {
+        if (!signUp.TryGetValue(path, out var handler)) return null;
         lock (st.Lock) return handler(f);
     }
 
@@ -128,11 +144,40 @@ public class Api
         var d = st.Devices.FirstOrDefault(x => x.Id == s.DeviceId);
         if (d != null)
         {
-            d.TotalFlow += ToLong(Get(f, "sendFlow")) + ToLong(Get(f, "reviceFlow"));
+            d.TotalFlow = ToLong(Get(f, "sendFlow")) + ToLong(Get(f, "reviceFlow"));
             d.Online = true;
         }
         return Done(new { EmpowerExpire = NoDate, EmpowerWindowLimit = 0, s.Token, MessageCode = 0 });
     });
+
+    // ---------- sign-up service (RegPage) ----------
+    object GetAgentInfor(Dictionary<string, string> f)
+    {
+        var a = st.Agents.FirstOrDefault(x => x.AgentSessionId == Get(f, "AgentSessionId"));
+        return new { agentQQNumber = a?.AgentQQNumber ?? "", agentAlias = a?.AgentAlias ?? "" };
+    }
+
+    /// The SMS gateway: the code goes to this console; the token the client posts back as
+    /// smsMD5Code is the MD5 of the phone and the code.
+    object SmsByPhone(Dictionary<string, string> f)
+    {
+        string phone = Get(f, "Phone");
+        if (st.Accounts.Any(a => a.Username == phone)) return new { result = 1020, code = "" };
+        string code = Random.Shared.Next(1000000).ToString("D6", CultureInfo.InvariantCulture);
+        Console.WriteLine($"SMS code for {phone}: {code}");
+        return new { result = Ok, code = Md5Hex(phone + code) };
+    }
+
+    object PCUserRegister(Dictionary<string, string> f)
+    {
+        string phone = Get(f, "moiblePhone"), password = Get(f, "passwordPlaintext");
+        if (new[] { phone, password, Get(f, "qq"), Get(f, "smsCode"), Get(f, "smsMD5Code") }.Contains(""))
+            return new { result = 1022 };
+        if (Md5Hex(phone + Get(f, "smsCode")) != Get(f, "smsMD5Code")) return new { result = 1023 };
+        if (st.Accounts.Any(a => a.Username == phone)) return new { result = 1025 };
+        st.Accounts.Add(new Account { Username = phone, Password = password, QQ = Get(f, "qq") });
+        return new { result = Ok };
+    }
 
     // ---------- licences: always refused ----------
     object EmpowerData(Session s)

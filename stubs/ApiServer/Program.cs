@@ -2,7 +2,8 @@
  * ApiServer - a small stand-in for the service's HTTP API server that this client talks to
  * (src/cores/APIRequest.cs POSTs to <base>/api/<Name>). It is NOT the real service: it works
  * purely in memory, starting from the JSON files in its data folder (accounts, regions,
- * projects), and is meant for starting the client locally and for tests.
+ * projects), and is meant for starting the client locally and for tests. It also answers the
+ * sign-up service's paths (AgentInfor/..., BasUserInfor/...) that the registration page calls.
  * This file: command line, HTTP listener, request-body parsing and the JSON response envelope.
  */
 using System.Net;
@@ -49,7 +50,7 @@ public static class Program
 
     static void Serve(Api api, HttpListenerContext ctx)
     {
-        Reply reply;
+        object answer;
         try
         {
             string path = ctx.Request.Url?.AbsolutePath ?? "";
@@ -57,23 +58,20 @@ public static class Program
             using (var reader = new StreamReader(ctx.Request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
             var fields = ParseBody(ctx.Request.ContentType ?? "", body);
+            foreach (string key in ctx.Request.QueryString.AllKeys)
+                if (key != null) fields[key] = ctx.Request.QueryString[key] ?? "";
             string name = path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) ? path.Substring(5).Trim('/') : "";
-            reply = api.Handle(name, fields);
+            // The sign-up service answers plain JSON objects; everything else gets the envelope.
+            answer = api.HandleSignUp(path.Trim('/'), fields) ?? Envelope(api.Handle(name, fields));
         }
         catch (Exception e)
         {
-            reply = new Reply(500, e.Message, null);
+            answer = Envelope(new Reply(500, e.Message, null));
         }
 
         try
         {
-            var envelope = new Dictionary<string, object>
-            {
-                ["result"] = reply.Result,
-                ["message"] = reply.Message ?? "",
-                ["data"] = reply.Data,
-            };
-            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(envelope, JsonOut);
+            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(answer, JsonOut);
             ctx.Response.StatusCode = 200;
             ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.ContentLength64 = bytes.Length;
@@ -85,6 +83,13 @@ public static class Program
             Console.Error.WriteLine("response: " + e.Message);
         }
     }
+
+    static Dictionary<string, object> Envelope(Reply reply) => new()
+    {
+        ["result"] = reply.Result,
+        ["message"] = reply.Message ?? "",
+        ["data"] = reply.Data,
+    };
 
     /// Form bodies from WebClient are "k=v&k=v&" with no url-encoding at all, so values are taken
     /// raw. JSON bodies (the HttpWebRequest fallback) are an object of the same keys.

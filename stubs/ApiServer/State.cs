@@ -1,7 +1,8 @@
 /*
  * ApiServer - a stand-in for the service's API server that this client talks to; NOT the real
- * service. This file: the in-memory state (accounts, devices, sessions, regions, projects),
- * loaded at start from the data files accounts.json, regions.json and projects.json.
+ * service. This file: the in-memory state (accounts, devices, sessions, regions, projects,
+ * agents), loaded at start from the data files accounts.json, regions.json, projects.json and
+ * agents.json.
  */
 using System.Text.Json;
 
@@ -13,6 +14,14 @@ public class Account
     public string Password { get; set; } = "";
     public string AgentQQ { get; set; } = "";
     public string ProcessRules { get; set; } = "";
+    public string QQ { get; set; } = "";
+}
+
+public class Agent
+{
+    public string AgentSessionId { get; set; } = "";
+    public string AgentQQNumber { get; set; } = "";
+    public string AgentAlias { get; set; } = "";
 }
 
 public class Region
@@ -70,6 +79,7 @@ public class State
     public List<Account> Accounts = new();
     public List<Region> Regions = new();
     public List<Project> Projects = new();
+    public List<Agent> Agents = new();
     public List<Device> Devices = new();
     public Dictionary<string, Session> Sessions = new(StringComparer.Ordinal);
     public long NextDeviceId = 1001;
@@ -88,6 +98,7 @@ public class State
             Accounts = Read<List<Account>>("accounts.json"),
             Regions = Read<List<Region>>("regions.json"),
             Projects = Read<List<Project>>("projects.json"),
+            Agents = Read<List<Agent>>("agents.json"),
         };
     }
 }
