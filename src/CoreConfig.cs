@@ -163,6 +163,7 @@ namespace MiriDor
         public static string ProxyMode = "process";                     //代理模式 global 全局 process 指定进程
         public static string ApiServerAddress = "";                     //API后台地址 如 http://127.0.0.1:18121，为空时远程获取
         public static string UserServerAddress = "";                    //注册服务地址 如 http://127.0.0.1:18121，为空时用官方地址
+        public static string ResourceServerAddress = "";                //下载内容地址 如 http://127.0.0.1:18121，为空时用原地址
 
         //需要写到配置文件的变量
         /*
@@ -423,6 +424,7 @@ namespace MiriDor
                 disableAllNotice = GetBoolean("DisableAllNotice", false);
                 ApiServerAddress = GetString("ApiServerAddress");
                 UserServerAddress = GetString("UserServerAddress");
+                ResourceServerAddress = GetString("ResourceServerAddress");
 
                 SetBoolear("EnableDisableLocal", enableDisableLocal);
 

@@ -26,11 +26,13 @@ namespace MiriDor
     {
         /// <summary>
         /// GET of a text resource; "" on any failure, which is what every caller tests for.
+        /// With ResourceServerAddress set the URL's path and query go to that address instead.
         /// </summary>
         public static string GetUrlContent(string pUrl)
         {
             try
             {
+                if (CoreConfig.ResourceServerAddress != "") pUrl = CoreConfig.ResourceServerAddress.TrimEnd('/') + new Uri(pUrl).PathAndQuery;
                 var request = (HttpWebRequest)WebRequest.Create(pUrl);
                 request.Timeout = 10000;
                 request.ReadWriteTimeout = 10000;

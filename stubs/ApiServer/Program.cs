@@ -3,7 +3,8 @@
  * (src/cores/APIRequest.cs POSTs to <base>/api/<Name>). It is NOT the real service: it works
  * purely in memory, starting from the JSON files in its data folder (accounts, regions,
  * projects), and is meant for starting the client locally and for tests. It also answers the
- * sign-up service's paths (AgentInfor/..., BasUserInfor/...) that the registration page calls.
+ * sign-up service's paths (AgentInfor/..., BasUserInfor/...) that the registration page calls,
+ * and any other GET as the content hosts the client downloads text from (data/files).
  * This file: command line, HTTP listener, request-body parsing and the JSON response envelope.
  */
 using System.Net;
@@ -44,11 +45,11 @@ public static class Program
             HttpListenerContext ctx;
             try { ctx = listener.GetContext(); }
             catch (Exception e) { Console.Error.WriteLine("listener: " + e.Message); continue; }
-            Task.Run(() => Serve(api, ctx));
+            Task.Run(() => Serve(api, dataDir, ctx));
         }
     }
 
-    static void Serve(Api api, HttpListenerContext ctx)
+    static void Serve(Api api, string dataDir, HttpListenerContext ctx)
     {
         object answer;
         try
@@ -61,8 +62,15 @@ public static class Program
             foreach (string key in ctx.Request.QueryString.AllKeys)
                 if (key != null) fields[key] = ctx.Request.QueryString[key] ?? "";
             string name = path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase) ? path.Substring(5).Trim('/') : "";
-            // The sign-up service answers plain JSON objects; everything else gets the envelope.
-            answer = api.HandleSignUp(path.Trim('/'), fields) ?? Envelope(api.Handle(name, fields));
+            // The sign-up service answers plain JSON objects; other GETs are content downloads;
+            // everything else gets the envelope.
+            answer = api.HandleSignUp(path.Trim('/'), fields);
+            if (answer == null && ctx.Request.HttpMethod == "GET")
+            {
+                ServeText(ctx, dataDir, path);
+                return;
+            }
+            answer ??= Envelope(api.Handle(name, fields));
         }
         catch (Exception e)
         {
@@ -71,17 +79,37 @@ public static class Program
 
         try
         {
-            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(answer, JsonOut);
-            ctx.Response.StatusCode = 200;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            Write(ctx, 200, "application/json; charset=utf-8", JsonSerializer.SerializeToUtf8Bytes(answer, JsonOut));
         }
         catch (Exception e)
         {
             Console.Error.WriteLine("response: " + e.Message);
         }
+    }
+
+    /// Stands in for the content hosts (CoreConfig.ResourceServerAddress): the file of that path
+    /// under data/files as UTF-8 text, 404 when there is none, and for the carrier lookup the
+    /// caller's own address, since there is no geo-IP data here.
+    static void ServeText(HttpListenerContext ctx, string dataDir, string path)
+    {
+        string text = null;
+        if (path.Equals("/API/Common/GetClientIpAddressLocation", StringComparison.OrdinalIgnoreCase))
+            text = ctx.Request.RemoteEndPoint.Address + " 本地网络";
+        else
+        {
+            string file = Path.Combine(dataDir, "files", Uri.UnescapeDataString(path).TrimStart('/'));
+            if (File.Exists(file)) text = File.ReadAllText(file, Encoding.UTF8);
+        }
+        Write(ctx, text == null ? 404 : 200, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(text ?? ""));
+    }
+
+    static void Write(HttpListenerContext ctx, int status, string contentType, byte[] bytes)
+    {
+        ctx.Response.StatusCode = status;
+        ctx.Response.ContentType = contentType;
+        ctx.Response.ContentLength64 = bytes.Length;
+        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+        ctx.Response.Close();
     }
 
     static Dictionary<string, object> Envelope(Reply reply) => new()
