@@ -3,8 +3,8 @@
  * a suffixed name. The public CompressionImage checks the source, makes sure the target folder
  * exists and builds the output path. It then calls the private overload, which decodes the file
  * and re-encodes it with the codec matching the source's own format and a single Quality
- * parameter, and returns the encoded bytes. Those bytes are decoded once more from memory and
- * saved to the target path.
+ * parameter, and returns the encoded bytes. Those bytes are decoded once more from memory, which
+ * checks them, and written to the target path as they are.
  */
 using System;
 using System.Linq;
@@ -42,19 +42,19 @@ namespace MiriDor
                 }
 
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo( imagePath );
-                string fileName = fileInfo.Name.Replace( fileInfo.Extension, "" );
+                string fileName = System.IO.Path.GetFileNameWithoutExtension( fileInfo.Name );
                 // Example: "C:\a\photo.jpg" with targetFolder "out" and the default suffix gives
                 // "out\photo_compress.jpg", keeping the original extension.
                 string targetPath = System.IO.Path.Combine( targetFolder ?? "", fileName + "_" + fileSuffix + fileInfo.Extension );
                 Byte[] bytes = CompressionImage( imagePath, quality );
 
-                // The compressed bytes are decoded again from memory, so the image written to
-                // targetPath comes from the re-encoded data rather than the original file.
+                // The compressed bytes are decoded again from memory and then written to targetPath
+                // unchanged, so the file keeps the requested quality.
                 using( System.IO.MemoryStream ms = new System.IO.MemoryStream( bytes ) )
                 {
                     using( Image result = Image.FromStream( ms ) )
                     {
-                        result.Save( targetPath );
+                        System.IO.File.WriteAllBytes( targetPath, bytes );
                         result.Dispose();
                     }
                     ms.Close();
@@ -76,7 +76,7 @@ namespace MiriDor
         {
             // The file stream stays open while result is in use, because an Image loaded from a
             // stream needs that stream for its lifetime.
-            using( System.IO.FileStream infoImage = new System.IO.FileStream( imagePath, System.IO.FileMode.Open ) )
+            using( System.IO.FileStream infoImage = new System.IO.FileStream( imagePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read ) )
             {
                 using( Image result = Image.FromStream( infoImage ) )
                 {

@@ -46,20 +46,24 @@ namespace MiriDor
         /// </summary>
         private static void Init()
         {
-            if( !_isInit )
+            // One lock, so two threads logging for the first time start one writer thread.
+            lock( _queue )
             {
-                _isInit = true;
+                if( !_isInit )
+                {
+                    _isInit = true;
 
-                // CreateDirectory does nothing if the folder exists. localDirectory is joined
-                // without a separator, so it must already end in one.
-                Directory.CreateDirectory( CoreConfig.localDirectory + "runtime" );
+                    // CreateDirectory does nothing if the folder exists. localDirectory is joined
+                    // without a separator, so it must already end in one.
+                    Directory.CreateDirectory( CoreConfig.localDirectory + "runtime" );
 
-                #region 开启日志队列消息处理线程
+                    #region 开启日志队列消息处理线程
 
-                QueueThread = new Thread( QueueThreadMethod );
-                QueueThread.Start();
+                    QueueThread = new Thread( QueueThreadMethod );
+                    QueueThread.Start();
 
-                #endregion
+                    #endregion
+                }
             }
         }
 

@@ -1,7 +1,7 @@
 /*
  * Thin wrappers that show modal dialogs through MessageBoxWindow, each fixing the buttons and icon
- * and passing "max" as the last argument. All of them share one default title. Alert and Confirm
- * return the user's choice, while Error and Warning discard it.
+ * and passing "max" as the last argument. All of them share one default title. Alert, AlertConfirm
+ * and Confirm return the user's choice, while Error and Warning discard it.
  */
 using System.Windows;
 
@@ -43,8 +43,7 @@ namespace MiriDor
         /// <param name="msg">文字内容</param> 
         public static MessageBoxResult AlertConfirm(string pMsg, string pTitle = "无虑包机")
         {
-            // Forwards to Alert, so it shows the same OK-only dialog with no icon.
-            return CoreMessageHelper.Alert(pMsg, pTitle);
+            return MessageBoxWindow.Show(pMsg, pTitle, MessageBoxButton.OKCancel, MessageBoxImage.Warning, "max");
         }
 
         /// <summary> 
@@ -54,8 +53,8 @@ namespace MiriDor
         /// <returns>MessageBoxResult</returns> 
         public static MessageBoxResult Confirm(string pMsg, string pTitle = "无虑包机")
         {
-            // This is the only wrapper offering OK and Cancel, so its result is the one to test
-            // against MessageBoxResult.OK.
+            // Like AlertConfirm it offers OK and Cancel, so its result is tested against
+            // MessageBoxResult.OK.
             return MessageBoxWindow.Show(pMsg, pTitle, MessageBoxButton.OKCancel, MessageBoxImage.Question, "max");
         }
     }

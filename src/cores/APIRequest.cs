@@ -84,7 +84,7 @@ namespace MiriDor.cores
                 var requestParams = "";
                 foreach (KeyValuePair<string, object> kv in pData)
                 {
-                    requestParams += kv.Key + "=" + kv.Value + "&";
+                    requestParams += kv.Key + "=" + WebUtility.UrlEncode(kv.Value?.ToString()) + "&";
                 }
 
                 using (WebClient wc = new WebClient())

@@ -64,10 +64,8 @@ namespace MiriDor.cores
                 {
                     if (DataList.ContainsKey(pAllotId))
                     {
-                        DataList[pAllotId].IpAddress = pIpAddress;
-                        DataList[pAllotId].Port = pPort;
-                        DataList[pAllotId].Account = pAccount;
-                        DataList[pAllotId].Password = pPassword;
+                        // A new entry, so a check reading the old one never sees half an update.
+                        DataList[pAllotId] = new CoreNodeNetworkCheckData { AllotId = pAllotId, IpAddress = pIpAddress, Port = pPort, Account = pAccount, Password = pPassword };
                     }
                 }
             }
@@ -116,7 +114,7 @@ namespace MiriDor.cores
         {
             if (RunState) return;
             RunState = true;
-            new Thread(RunThread).Start();
+            new Thread(RunThread) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -164,7 +162,7 @@ namespace MiriDor.cores
                         Console.WriteLine("CoreNodeNetworkCheck rows > " + dataList.Count);
 
                         //数据清理，每1000轮执行一次
-                        if (counter == 1000)
+                        if (counter >= 1000)
                         {
                             counter = 0;
                             Dictionary<Int64, CoreNodeNetworkCheckData> netList = Copy();

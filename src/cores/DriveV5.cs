@@ -134,12 +134,12 @@ namespace MiriDor.cores
             try
             {
                 string _key = "";
-                SetProxy(pId.ToString(), pIpAddress, pPort.ToString(), pAccount, pPassword, CoreHelper.MD5(_key));
-                SetProxy(pId.ToString(), pIpAddress, pPort.ToString(), pAccount, pPassword, CoreHelper.MD5(_key));
+                bool _set = SetProxy(pId.ToString(), pIpAddress, pPort.ToString(), pAccount, pPassword, CoreHelper.MD5(_key));
+                _set |= SetProxy(pId.ToString(), pIpAddress, pPort.ToString(), pAccount, pPassword, CoreHelper.MD5(_key));
 
                 SetProxyDNS(CoreConfig.enableDNSProxy, CoreConfig.DNSServerIpAddress, CoreConfig.DNSServerPort);
 
-                return true;
+                return _set;
             }
             catch { }
             return false;
@@ -149,7 +149,7 @@ namespace MiriDor.cores
             try
             {
                 CloseNetWork(pId);
-                StopProxy(pId);
+                return StopProxy(pId);
             }
             catch { }
             return false;

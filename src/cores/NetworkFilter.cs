@@ -121,9 +121,8 @@ namespace MiriDor.cores
                     else
                     {
                         pFilter.LimitIp = 1;
-                        string[] _ipRow = pIpAddress.Split('.');
-                        string _minIpAddress = "{0}.{1}.{2}.0".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
-                        string _maxIpAddress = "{0}.{1}.{2}.255".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
+                        string _minIpAddress = pIpAddress.Replace("*", "0");
+                        string _maxIpAddress = pIpAddress.Replace("*", "255");
                         pFilter.IpAddress = CoreHelper.inet_addr(_minIpAddress);
                         pFilter.IpAddressMin = CoreHelper.inet_addr(_minIpAddress);
                         pFilter.IpAddressMax = CoreHelper.inet_addr(_maxIpAddress);
@@ -164,7 +163,7 @@ namespace MiriDor.cores
                             CoreLogHelper.Debug(_row[2] + " > " + string.Join(",", _domainIpAddress), "ClassNetworkFilter{0}.domain.success.add".TryFormat(pIsSystem ? ".system" : ""));
                             foreach (string _ip in _domainIpAddress)
                             {
-                                if (_filter.Mode == 11)
+                                if (Convert.ToInt32(_row[1]) == 11)
                                 {
                                     _filter.Mode = 1;
                                     _localVpnList.Add(_ip);
@@ -325,7 +324,8 @@ namespace MiriDor.cores
                         _list.Add(_info);
                     }
                 }
-                System.IO.File.WriteAllText(_hostsPath, "# wuyouip", Encoding.ASCII);
+                // The file keeps its other lines; only the mappings of the domains set here are replaced.
+                System.IO.File.WriteAllText(_hostsPath, string.Join(Environment.NewLine, _hostFilter.Where(w => w.StartsWith("#") || !_list.Any(a => w.TryReplaceSpace(",").TryReplaceTab(",").Split(',').ElementAtOrDefault(1) == a.Domain))), new UTF8Encoding(false));
                 foreach (HostsInfo _host in _list)
                 {
                     System.IO.File.AppendAllText(_hostsPath, Environment.NewLine + _host.IPAddress + "    " + _host.Domain, Encoding.UTF8);

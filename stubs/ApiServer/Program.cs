@@ -119,8 +119,8 @@ public static class Program
         ["data"] = reply.Data,
     };
 
-    /// Form bodies from WebClient are "k=v&k=v&" with no url-encoding at all, so values are taken
-    /// raw. JSON bodies (the HttpWebRequest fallback) are an object of the same keys.
+    /// Form bodies from WebClient are "k=v&k=v&" with url-encoded values. JSON bodies (the
+    /// HttpWebRequest fallback) are an object of the same keys.
     public static Dictionary<string, string> ParseBody(string contentType, string body)
     {
         var fields = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -147,7 +147,7 @@ public static class Program
             if (pair.Length == 0) continue;
             int eq = pair.IndexOf('=');
             if (eq < 0) fields[pair] = "";
-            else fields[pair.Substring(0, eq)] = pair.Substring(eq + 1);
+            else fields[pair.Substring(0, eq)] = WebUtility.UrlDecode(pair.Substring(eq + 1));
         }
         return fields;
     }

@@ -85,6 +85,8 @@ namespace MiriDor.Tests
 
             Assert.Equal(0, APIRequest.SaveDeviceRemark("office-pc").result);
             Assert.Equal("office-pc", Devices().Single(d => d.Id == current).DeviceRemark);
+            Assert.Equal(0, APIRequest.SaveDeviceRemark("R&D=1+1 办公室").result);
+            Assert.Equal("R&D=1+1 办公室", Devices().Single(d => d.Id == current).DeviceRemark);
 
             Assert.Equal(0, APIRequest.RemoveDevice(other).result);
             Assert.DoesNotContain(Devices(), d => d.Id == other);

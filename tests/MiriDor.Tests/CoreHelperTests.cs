@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
 using MiriDor;
 using MiriDor.cores;
 using MiriDor.models;
@@ -97,6 +99,30 @@ namespace MiriDor.Tests
             Assert.Equal(32, hash.Length);
             Assert.Equal(hash, hash.MD5(true));
             Assert.NotEqual(hash, CoreHelper.MD5(hash, false));
+        }
+
+        [Fact]
+        public void CompressedImageKeepsTheRequestedQuality()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "miridor-compress");
+            Directory.CreateDirectory(folder);
+            string source = Path.Combine(folder, "photo");
+            using (Bitmap bitmap = new Bitmap(200, 200))
+            {
+                for (int x = 0; x < 200; x++)
+                    for (int y = 0; y < 200; y++) bitmap.SetPixel(x, y, Color.FromArgb(x, y, (x * y) % 256));
+                bitmap.Save(source, System.Drawing.Imaging.ImageFormat.Jpeg);
+            }
+
+            // The source has no extension and another reader holds it open.
+            using (new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(CoreImageCompress.CompressionImage(source, folder, 5, "low"));
+                Assert.True(CoreImageCompress.CompressionImage(source, folder, 95, "high"));
+            }
+            // The source was saved at the encoder's default quality, which lies between the two.
+            long low = new FileInfo(Path.Combine(folder, "photo_low")).Length, high = new FileInfo(Path.Combine(folder, "photo_high")).Length;
+            Assert.InRange(new FileInfo(source).Length, low + 1, high - 1);
         }
 
         [Fact]

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using MiriDor;
 using MiriDor.cores;
 using MiriDor.models;
@@ -7,7 +9,8 @@ using Xunit;
 
 namespace MiriDor.Tests
 {
-    // Node choice and counts (NodeManage), and the process monitor's rules and group bookkeeping.
+    // Node choice and counts (NodeManage), the process monitor's rules and group bookkeeping, and
+    // the network filter's rules.
     public class ProxyTests
     {
         public ProxyTests()
@@ -119,6 +122,32 @@ namespace MiriDor.Tests
             Assert.Same(row, last.Row);
             ProcessMonitor.RefreshProxyNodeCount();
             Assert.Equal(0, CoreGlobal.CurrentProxyNodeCount);
+        }
+
+        [Fact]
+        public void FilterRulesGiveRangesAndHostMappings()
+        {
+            NetworkFilter.Add("0,1,10.*.*.*");
+            List<NetworkFilterInfo> filters = (List<NetworkFilterInfo>)typeof(NetworkFilter).GetField("_list", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            NetworkFilterInfo range = filters.Last();
+            Assert.Equal(CoreHelper.IPAddressToLong("10.0.0.0"), range.IpAddressMinV5);
+            Assert.Equal(CoreHelper.IPAddressToLong("10.255.255.255"), range.IpAddressMaxV5);
+
+            // Off Windows the hosts path is a plain file name in the working folder.
+            string hosts = @"C:\WINDOWS\system32\drivers\etc\hosts";
+            if (Path.DirectorySeparatorChar == '\\') return;
+            File.WriteAllText(hosts, "# own\r\n127.0.0.1 localhost\r\n10.1.1.1 stale.test");
+            try
+            {
+                NetworkFilter.ParseData("4,0,10.2.2.2,stale.test\n4,0,10.3.3.3,new.test");
+                string[] lines = File.ReadAllLines(hosts).Select(l => l.TryReplaceSpace(" ")).ToArray();
+                Assert.Equal(new[] { "# own", "127.0.0.1 localhost", "10.2.2.2 stale.test", "10.3.3.3 new.test" }, lines);
+            }
+            finally
+            {
+                File.SetAttributes(hosts, FileAttributes.Normal);
+                File.Delete(hosts);
+            }
         }
     }
 }
