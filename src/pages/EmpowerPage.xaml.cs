@@ -341,8 +341,9 @@ namespace MiriDor.pages
             }
             catch (Exception ex)
             {
-                // Any exception from the API call or from parsing its reply ends here, and its
-                // message is shown to the user.
+                // Any exception from the API call or from parsing its reply ends here; the
+                // allotment panel is hidden and the message is shown to the user.
+                HidePanelAllotLoading();
                 CoreMessageHelper.Alert("执行授权切换时遇到错误\r\n" + ex.Message,"无虑包机");
             }
         }

@@ -389,7 +389,7 @@ namespace MiriDor.pages
 
                     byte[] postData = System.Text.Encoding.UTF8.GetBytes(json2);//编码，尤其是汉字，事先要看下抓取网页的编码方式
 
-                    WebClient webClient = new WebClient();
+                    using WebClient webClient = new WebClient();
                     webClient.Headers.Add("Content-Type", "application/json");//采取POST方式必须加的header，如果改为GET方式的话就去掉这句话即可
 
 
@@ -428,8 +428,9 @@ namespace MiriDor.pages
                         }
 
                         
-                        // A refusal from the server is not retried. The controls are re-enabled at
-                        // once so the user can correct the form.
+                        // A refusal from the server is not retried. The count is reset and the
+                        // controls are re-enabled at once so the user can correct the form.
+                        submitPostTry = 0;
                         EnableControl(true);
                         this.Dispatcher.Invoke(delegate
                         {

@@ -129,6 +129,8 @@ namespace MiriDor.pages
             var inTimer = new Random().Next(5, 30);
             while (true)
             {
+                // A newer doSubmit has started its own countdown, so this one ends without touching the page.
+                if (_doSubmitThread != Thread.CurrentThread) break;
                 if (_doSubmitThreadCancel)
                 {
                     SetMessage("");

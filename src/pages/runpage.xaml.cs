@@ -230,14 +230,24 @@ namespace MiriDor.pages
                     else
                     {
                         // Calls GetNodes rather than looping here, so the overlay text refreshes
-                        // with the new retry count before the next thread starts.
+                        // with the new retry count before the next thread starts. The guard is
+                        // cleared first so that thread is not turned away, and the return keeps
+                        // this thread from clearing it again while that thread runs.
+                        GetNodesThreadRun = false;
                         GetNodes();
+                        return;
                     }
                 }
             }
-            catch { }
-            // Cleared after the try so that an exception, which the empty catch swallows, still
-            // lets later fetches run.
+            catch
+            {
+                // A failed request or parse, such as an empty payload, ends like the other
+                // failures: state 500 and the overlay with the reload button.
+                lineLoadingState = 500;
+                ShowGridLoading("线路资源初始化失败[执行错误]", true);
+            }
+            // Cleared after the try so that an exception, which the catch turns into the failure
+            // overlay, still lets later fetches run.
             GetNodesThreadRun = false;
 
         }
