@@ -17,6 +17,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Management;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows.Threading;
 
 namespace MiriDor.windows
@@ -35,6 +36,10 @@ namespace MiriDor.windows
         /// Starting empty makes the first non-empty traffic string count as a change and get drawn.
         /// </summary>
         string LastTotalFlowFormat = "";   // 上次总流量格式
+        /// <summary>
+        /// The position handlers, kept so that closing can remove them from the descriptors.
+        /// </summary>
+        EventHandler LeftChanged, TopChanged;   // 位置监听
         #endregion
 
         /// <summary>
@@ -88,11 +93,11 @@ namespace MiriDor.windows
             // The default puts the panel 20 down and one panel width (340) in from the right edge
             // of the work area, e.g. a 1920-wide work area gives left 1580.
             double l = SystemParameters.WorkArea.Width - 340;
-            string[] wpos = CoreConfig.GetString("FloatWindowPosition", t.ToString() + "," + l.ToString()).Split(',');
+            string[] wpos = CoreConfig.GetString("FloatWindowPosition", t.ToString(CultureInfo.InvariantCulture) + "," + l.ToString(CultureInfo.InvariantCulture)).Split(',');
             // The stored value is "top,left", the same order the change handlers below write it
             // in.
-            t = Convert.ToDouble(wpos[0]);
-            l = Convert.ToDouble(wpos[1]);
+            t = Convert.ToDouble(wpos[0], CultureInfo.InvariantCulture);
+            l = Convert.ToDouble(wpos[1], CultureInfo.InvariantCulture);
             this.Top = t;
             this.Left = l;
 
@@ -100,14 +105,14 @@ namespace MiriDor.windows
             var LeftDescriptor = DependencyPropertyDescriptor.FromProperty(Window.LeftProperty, typeof(Window));
             // The handlers are attached after the restored Top and Left are applied, so loading
             // does not rewrite config; each later change to either coordinate saves both.
-            LeftDescriptor.AddValueChanged(this, (o, handle) =>
+            LeftDescriptor.AddValueChanged(this, LeftChanged = (o, handle) =>
             {
-                CoreConfig.SetString("FloatWindowPosition", this.Top.ToString() + "," + this.Left.ToString());
+                CoreConfig.SetString("FloatWindowPosition", this.Top.ToString(CultureInfo.InvariantCulture) + "," + this.Left.ToString(CultureInfo.InvariantCulture));
             });
             var TopDescriptor = DependencyPropertyDescriptor.FromProperty(Window.TopProperty, typeof(Window));
-            TopDescriptor.AddValueChanged(this, (o, handle) =>
+            TopDescriptor.AddValueChanged(this, TopChanged = (o, handle) =>
             {
-                CoreConfig.SetString("FloatWindowPosition", this.Top.ToString() + "," + this.Left.ToString());
+                CoreConfig.SetString("FloatWindowPosition", this.Top.ToString(CultureInfo.InvariantCulture) + "," + this.Left.ToString(CultureInfo.InvariantCulture));
             });
 
             //==定时
@@ -125,6 +130,10 @@ namespace MiriDor.windows
         {
             SecondTimer.Stop();
             SecondTimer = null;
+            // The descriptors hold their handlers strongly, so they are removed to let the closed
+            // panel be freed; they are unset only if the panel closed before it loaded.
+            if (LeftChanged != null) DependencyPropertyDescriptor.FromProperty(Window.LeftProperty, typeof(Window)).RemoveValueChanged(this, LeftChanged);
+            if (TopChanged != null) DependencyPropertyDescriptor.FromProperty(Window.TopProperty, typeof(Window)).RemoveValueChanged(this, TopChanged);
             // Clearing the shared reference tells the rest of the application the panel is closed.
             CoreRun.FloatWindow = null;
         }

@@ -153,10 +153,10 @@ namespace MiriDor.windows
                 foreach (string pRule in pProcessRuleList)
                 {
                     if (pRule == "")
-                        return;
+                        continue;
 
                     if (CoreConfig.disableProcessList.Contains(pRule.ToLower()))
-                        return;
+                        continue;
 
                     // The match is by containment, so "f::" found anywhere in the rule sends it
                     // here, and Replace removes every occurrence of the prefix before
@@ -175,11 +175,11 @@ namespace MiriDor.windows
                     }
                     else if (pRule.IndexOf("::") == -1)
                     {
-                        // The list keeps the lower-cased name while the box shows the rule as
-                        // written, so "Game.exe" is stored as "game.exe" but displayed as
-                        // "Game.exe".
+                        // The list and the box both keep the lower-cased name, so "Game.exe" is
+                        // stored and displayed as "game.exe" and deleting the box entry finds it
+                        // in the list.
                         ProcessNormalList.Add(pRule.ToLower());
-                        listbox_normal.Items.Add(pRule);
+                        listbox_normal.Items.Add(pRule.ToLower());
                     }
                     else
                     {
@@ -374,9 +374,14 @@ namespace MiriDor.windows
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
-
+                this.Dispatcher.Invoke((Action)(() =>
+                {
+                    btn_search.IsEnabled = true;
+                    ListBox_item_process.Items.Clear();
+                    ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem() { Content = "查询失败，执行错误[{0}]".TryFormat(ex.Message), Tag = "" });
+                }));
             }
         }
 
@@ -643,13 +648,13 @@ namespace MiriDor.windows
                 return false;
             }
 
-            if (ProcessExcludeList.Contains(pProcess))
+            if (ProcessExcludeList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在排除进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;
             }
 
-            if (ProcessReleaseList.Contains(pProcess))
+            if (ProcessReleaseList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在释放进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;
@@ -754,13 +759,13 @@ namespace MiriDor.windows
         /// </summary>
         public bool ProcessReleaseListAdd(string pProcess)
         {
-            if (ProcessNormalList.Contains(pProcess))
+            if (ProcessNormalList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在普通进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;
             }
 
-            if (ProcessExcludeList.Contains(pProcess))
+            if (ProcessExcludeList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在排除进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;
@@ -859,13 +864,13 @@ namespace MiriDor.windows
         /// </summary>
         public bool ProcessExcludeListAdd(string pProcess)
         {
-            if (ProcessNormalList.Contains(pProcess))
+            if (ProcessNormalList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在普通进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;
             }
 
-            if (ProcessReleaseList.Contains(pProcess))
+            if (ProcessReleaseList.Contains(pProcess, StringComparer.OrdinalIgnoreCase))
             {
                 CoreMessageHelper.Alert("进程[{0}]在释放进程列表中已经存在".TryFormat(pProcess), "无虑包机");
                 return false;

@@ -151,8 +151,16 @@ namespace MiriDor.windows
                     GetLineRegionsLastTime = DateTime.Now.AddSeconds(60);
                     SetLineProvinceItems();
                 }
+                else
+                {
+                    CoreMessageHelper.Alert("数据加载失败[{0}]".TryFormat(resp.result), "无虑包机");
+                }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                CoreMessageHelper.Alert("数据加载失败[执行错误]", "无虑包机");
+                CoreLogHelper.Exception(ex, "LineConfigWindow.GetLineRegionsThread", "UIException", false);
+            }
 
             GetLineRegionsThreadRunState = false;
         }
@@ -434,7 +442,7 @@ namespace MiriDor.windows
             }
 
             // Close, save and cancel are disabled while the thread runs, so the window can't be
-            // closed or saved twice. Only a failed result re-enables them.
+            // closed or saved twice. Only a failed result or an error re-enables them.
             if (CoreMessageHelper.Confirm(message, "无虑包机") == MessageBoxResult.OK) {
                 btn_window_close.IsEnabled = false;
                 btn_save.IsEnabled = false;
@@ -484,6 +492,11 @@ namespace MiriDor.windows
             }
             catch (Exception ex)
             {
+                this.Dispatcher.Invoke(() => {
+                    btn_window_close.IsEnabled = true;
+                    btn_save.IsEnabled = true;
+                    btn_cancel.IsEnabled = true;
+                });
                 CoreMessageHelper.Alert("线路配置失败[执行错误]", "无虑包机");
                 // The exception is logged under this method's name and the "UIException" category.
                 CoreLogHelper.Exception(ex, "LineConfigWindow.SaveConfigThread", "UIException", false);

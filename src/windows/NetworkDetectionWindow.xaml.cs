@@ -115,7 +115,7 @@ namespace MiriDor.windows
                         }
                     }
                     catch { }
-                }).Start();
+                }) { IsBackground = true }.Start();
             }
             catch { }
         }
@@ -145,6 +145,7 @@ namespace MiriDor.windows
                 if (response.Status == System.Net.NetworkInformation.IPStatus.Success) pingRoundtripTime = response.RoundtripTime;
             }
             catch { }
+            pingSender.Dispose();
 
             if (pingRoundtripTime > -1)
             {

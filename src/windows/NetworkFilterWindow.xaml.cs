@@ -206,8 +206,8 @@ namespace MiriDor.windows
         //加载配置文件
         private void LoadConfig()
         {
-            // An exception anywhere stops loading with no message, keeping the rows added so far;
-            // the count label is not updated in that case.
+            // An exception anywhere stops loading, keeping the rows added so far, and is logged
+            // and shown in an alert; the count label is not updated in that case.
             try
             {
                 //清空数据
@@ -266,8 +266,10 @@ namespace MiriDor.windows
                     UpdateCount();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                CoreLogHelper.Exception(ex, "Load", "NetworkFilter", false);
+                CoreMessageHelper.Alert("读取配置执行错误\r\n" + ex.Message, "无虑包机");
             }
         }        
 
@@ -396,6 +398,7 @@ namespace MiriDor.windows
             data.enableShow = data.enable ? "启用" : "禁用";
             data.enableColor = data.enable ? "#008000" : "#DC143C";
             data.SetPropertyChanged();
+            UpdateCount();
         }
 
         public void Add(NetworkFilterConfigData pData)

@@ -47,7 +47,8 @@ namespace MiriDor.windows
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-
+            // Any way of closing stops the timer; after the close button it is already null.
+            SecondTimer?.Stop();
         }
 
 

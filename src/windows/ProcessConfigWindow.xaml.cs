@@ -72,7 +72,7 @@ namespace MiriDor.windows
             {
                 foreach (string item in CoreRun.ProcessRuleList)
                 {
-                    if(item == "") return;
+                    if(item == "") continue;
                     // Any rule containing "f::" belongs to the release list and keeps its prefix,
                     // for example "f::game.exe". Every other rule is a normal process.
                     if(item.IndexOf("f::") > -1)
@@ -306,12 +306,18 @@ namespace MiriDor.windows
                     {
                         this.btn_search.IsEnabled = true;
                         this.ListBox_item_process.Items.Clear();
-                        this.ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem { Content = ClassExtend.TryFormat("查询失败，执行错误[{0}]", response.result), Tag = "" });
+                        this.ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem { Content = ClassExtend.TryFormat("查询失败，执行错误[{0}]", response.result), Tag = "", IsEnabled = false });
                     });
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                this.Dispatcher.Invoke(() =>
+                {
+                    this.btn_search.IsEnabled = true;
+                    this.ListBox_item_process.Items.Clear();
+                    this.ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem { Content = ClassExtend.TryFormat("查询失败，执行错误[{0}]", ex.Message), Tag = "", IsEnabled = false });
+                });
                 return;
             }
         }
@@ -549,7 +555,7 @@ namespace MiriDor.windows
                 // Removing CR first lets both CRLF and LF line endings split cleanly on '\n'.
                 srcContent = srcContent.Replace("\r", "");
 
-                string[] arr = srcContent.Split('\n');
+                string[] arr = srcContent.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string item in arr)
                 {

@@ -98,7 +98,8 @@ namespace MiriDor.windows
         /// <summary>
         /// Runs off the UI thread: calls the service, replaces DataList, derives load and initial
         /// selection, then hands drawing to SetLineRegions. A non-zero result or an exception is
-        /// swallowed and nothing is redrawn, so the loading placeholder stays in the province list.
+        /// reported in an alert and nothing is redrawn, so the loading placeholder stays in the
+        /// province list.
         /// </summary>
         private void GetLineRegionsThread()
         {
@@ -132,10 +133,15 @@ namespace MiriDor.windows
                     GetLineRegionsLastTime = DateTime.Now.AddSeconds(60);
                     SetLineRegions();
                 }
+                else
+                {
+                    CoreMessageHelper.Alert("数据加载失败[{0}]".TryFormat(response.result), "无虑包机");
+                }
             }
-            catch
+            catch (Exception ex)
             {
-
+                CoreMessageHelper.Alert("数据加载失败[执行错误]", "无虑包机");
+                CoreLogHelper.Exception(ex, "RegionConfig.GetLineRegionsThread", "UIException", false);
             }
             GetLineRegionsThreadRunState = false;
         }
@@ -433,7 +439,7 @@ namespace MiriDor.windows
                 if (!ls_region.Contains(row.RegionNumber))
                 {
                     ls_region.Add(row.RegionNumber);
-                    row.CheckBox.IsChecked = state;
+                    row.CheckBox.IsChecked = row.IsChecked;
                 }
             }
             ls_city.Clear();
