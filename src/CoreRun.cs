@@ -1,7 +1,7 @@
 /*
  * The client's running state: the main window and the pages and windows it hosts, whether the user
  * is signed in and the process rules in force. It minimizes to the tray, exits, shows notices and
- * the float window, keeps the session alive, and C() starts, once after sign-in, everything that
+ * the float window, keeps the session alive, and Start() starts, once after sign-in, everything that
  * runs from then on: network filter, node checks, process monitor, the one-second counters, the
  * float window, server time calibration and log clean-up.
  */
@@ -155,7 +155,7 @@ namespace MiriDor
         /// <summary>
         /// 登录成功后启动运行组件
         /// </summary>
-        public static void C()
+        public static void Start()
         {
             if (IsStarted) return;
             IsStarted = true;

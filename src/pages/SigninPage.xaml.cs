@@ -200,7 +200,7 @@ namespace MiriDor.pages
 
                             CoreRun.MainWindow.PageSwitch("run");
 
-                            CoreRun.C();
+                            CoreRun.Start();
                         }
                         else
                         {
