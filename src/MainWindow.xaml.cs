@@ -43,7 +43,7 @@ namespace MiriDor
 		/// Animation frame index for the traffic icon; GetLabelFlowIcon cycles it through 0, 1, 2,
 		/// 3 and back to 0.
 		/// </summary>
-		private int label_flow_icon = 0;
+		private int flowIconFrame = 0;
 		/// <summary>
 		/// Last shown process count and traffic text; the tick rewrites those labels only when the
 		/// value has changed.
@@ -168,24 +168,24 @@ namespace MiriDor
         /// </summary>
         private string GetLabelFlowIcon()
         {
-            if (label_flow_icon == 0)
+            if (flowIconFrame == 0)
             {
-                label_flow_icon = 1;
+                flowIconFrame = 1;
                 return "resources/icon/icon_bindwidth_flow_1.png";
             }
-            else if (label_flow_icon == 1)
+            else if (flowIconFrame == 1)
             {
-                label_flow_icon = 2;
+                flowIconFrame = 2;
                 return "resources/icon/icon_bindwidth_flow.png";
             }
-            else if (label_flow_icon == 2)
+            else if (flowIconFrame == 2)
             {
-                label_flow_icon = 3;
+                flowIconFrame = 3;
                 return "resources/icon/icon_bindwidth_flow_2.png";
             }
-            else if (label_flow_icon == 3)
+            else if (flowIconFrame == 3)
             {
-                label_flow_icon = 0;
+                flowIconFrame = 0;
                 return "resources/icon/icon_bindwidth_flow.png";
             }
             else
@@ -368,7 +368,7 @@ namespace MiriDor
         /// <summary>
         /// 悬浮窗操作
         /// </summary>
-        private void WindowMenu1(object sender, RoutedEventArgs e)
+        private void FloatWindowMenu_Click(object sender, RoutedEventArgs e)
 		{
             // Each menu handler flips its flag in CoreConfig and saves it as a bool under the same
             // key in the "config" section of config.ini.
@@ -386,20 +386,20 @@ namespace MiriDor
 				CoreRun.HideFlowWindow();
 			}
 		}
-		private void WindowMenu2(object sender, RoutedEventArgs e)
+		private void MemoryOptimizeMenu_Click(object sender, RoutedEventArgs e)
 		{
 			bool value = !CoreConfig.enableMemoryOptimize;
 			CoreConfig.enableMemoryOptimize = value;
 			CoreConfig.SetBoolear("EnableMemoryOptimize", value, "config.ini", "config");
 
 		}
-		private void WindowMenu3(object sender, RoutedEventArgs e)
+		private void DisableLocalMenu_Click(object sender, RoutedEventArgs e)
 		{
 			bool value = !CoreConfig.enableDisableLocal;
 			CoreConfig.enableDisableLocal = value;
 			CoreConfig.SetBoolear("EnableDisableLocal", value, "config.ini", "config");
 		}
-		private void WindowMenu4(object sender, RoutedEventArgs e)
+		private void AbnormalProtectionMenu_Click(object sender, RoutedEventArgs e)
 		{
 			bool value = !CoreConfig.enableAbnormalProtection;
 			CoreConfig.enableAbnormalProtection = value;
@@ -419,50 +419,50 @@ namespace MiriDor
 			{
 				WindowMenu = new System.Windows.Controls.ContextMenu();
 				//菜单设置
-				System.Windows.Controls.MenuItem menuItem1 = new System.Windows.Controls.MenuItem();
-				menuItem1.Header = "显示漂浮窗口";
-				menuItem1.Click += new RoutedEventHandler(WindowMenu1);
-				WindowMenu.Items.Add(menuItem1);
+				System.Windows.Controls.MenuItem floatWindowMenu = new System.Windows.Controls.MenuItem();
+				floatWindowMenu.Header = "显示漂浮窗口";
+				floatWindowMenu.Click += new RoutedEventHandler(FloatWindowMenu_Click);
+				WindowMenu.Items.Add(floatWindowMenu);
 				//分隔线
 				WindowMenu.Items.Add(new Separator());
 				//菜单设置
-				System.Windows.Controls.MenuItem menuItem2 = new System.Windows.Controls.MenuItem();
-				menuItem2.Header = "开启性能优化";
-				menuItem2.Click += new RoutedEventHandler(WindowMenu2);
-				WindowMenu.Items.Add(menuItem2);
+				System.Windows.Controls.MenuItem memoryOptimizeMenu = new System.Windows.Controls.MenuItem();
+				memoryOptimizeMenu.Header = "开启性能优化";
+				memoryOptimizeMenu.Click += new RoutedEventHandler(MemoryOptimizeMenu_Click);
+				WindowMenu.Items.Add(memoryOptimizeMenu);
 				//菜单设置
-				System.Windows.Controls.MenuItem menuItem3 = new System.Windows.Controls.MenuItem();
-				menuItem3.Header = "开启禁用本地";
-				menuItem3.Click += new RoutedEventHandler(WindowMenu3);
-				WindowMenu.Items.Add(menuItem3);
+				System.Windows.Controls.MenuItem disableLocalMenu = new System.Windows.Controls.MenuItem();
+				disableLocalMenu.Header = "开启禁用本地";
+				disableLocalMenu.Click += new RoutedEventHandler(DisableLocalMenu_Click);
+				WindowMenu.Items.Add(disableLocalMenu);
 				//菜单设置
-				System.Windows.Controls.MenuItem menuItem4 = new System.Windows.Controls.MenuItem();
-				menuItem4.Header = "开启异常保护";
-				menuItem4.Click += new RoutedEventHandler(WindowMenu4);
-				WindowMenu.Items.Add(menuItem4);
+				System.Windows.Controls.MenuItem abnormalProtectionMenu = new System.Windows.Controls.MenuItem();
+				abnormalProtectionMenu.Header = "开启异常保护";
+				abnormalProtectionMenu.Click += new RoutedEventHandler(AbnormalProtectionMenu_Click);
+				WindowMenu.Items.Add(abnormalProtectionMenu);
 			}
 			//浮动窗口
-			System.Windows.Controls.MenuItem mItem1 = (System.Windows.Controls.MenuItem)WindowMenu.Items[0];
+			System.Windows.Controls.MenuItem floatWindowItem = (System.Windows.Controls.MenuItem)WindowMenu.Items[0];
 			// Headers and icons are refreshed from CoreConfig every time the menu opens, so each
 			// item names the action that its next click will perform.
-			mItem1.Header = CoreConfig.enableFloatWindow ? "隐藏悬浮窗口" : "显示悬浮窗口";
-			mItem1.Icon = null;
-			mItem1.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableFloatWindow ? "icon_menu_window_enable" : "icon_menu_window");
+			floatWindowItem.Header = CoreConfig.enableFloatWindow ? "隐藏悬浮窗口" : "显示悬浮窗口";
+			floatWindowItem.Icon = null;
+			floatWindowItem.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableFloatWindow ? "icon_menu_window_enable" : "icon_menu_window");
 			//内存优化
-			System.Windows.Controls.MenuItem mItem3 = (System.Windows.Controls.MenuItem)WindowMenu.Items[2];
-			mItem3.Header = CoreConfig.enableMemoryOptimize ? "关闭性能优化" : "开启性能优化";
-			mItem3.Icon = null;
-			mItem3.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableMemoryOptimize ? "icon_menu_performance_enable" : "icon_menu_performance");
+			System.Windows.Controls.MenuItem memoryOptimizeItem = (System.Windows.Controls.MenuItem)WindowMenu.Items[2];
+			memoryOptimizeItem.Header = CoreConfig.enableMemoryOptimize ? "关闭性能优化" : "开启性能优化";
+			memoryOptimizeItem.Icon = null;
+			memoryOptimizeItem.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableMemoryOptimize ? "icon_menu_performance_enable" : "icon_menu_performance");
 			//禁用本地
-			System.Windows.Controls.MenuItem mItem4 = (System.Windows.Controls.MenuItem)WindowMenu.Items[3];
-			mItem4.Header = CoreConfig.enableDisableLocal ? "关闭禁用本地" : "开启禁用本地";
-			mItem4.Icon = null;
-			mItem4.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableDisableLocal ? "icon_menu_disable_enable" : "icon_menu_disable");
+			System.Windows.Controls.MenuItem disableLocalItem = (System.Windows.Controls.MenuItem)WindowMenu.Items[3];
+			disableLocalItem.Header = CoreConfig.enableDisableLocal ? "关闭禁用本地" : "开启禁用本地";
+			disableLocalItem.Icon = null;
+			disableLocalItem.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableDisableLocal ? "icon_menu_disable_enable" : "icon_menu_disable");
 			//异常保护
-			System.Windows.Controls.MenuItem mItem5 = (System.Windows.Controls.MenuItem)WindowMenu.Items[4];
-			mItem5.Header = CoreConfig.enableAbnormalProtection ? "关闭异常保护" : "开启异常保护";
-			mItem5.Icon = null;
-			mItem5.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableAbnormalProtection ? "icon_menu_security_enable" : "icon_menu_security");
+			System.Windows.Controls.MenuItem abnormalProtectionItem = (System.Windows.Controls.MenuItem)WindowMenu.Items[4];
+			abnormalProtectionItem.Header = CoreConfig.enableAbnormalProtection ? "关闭异常保护" : "开启异常保护";
+			abnormalProtectionItem.Icon = null;
+			abnormalProtectionItem.Icon = CoreHelper.GetResourcesIcon(CoreConfig.enableAbnormalProtection ? "icon_menu_security_enable" : "icon_menu_security");
 			//设置菜单
 			WindowMenu.PlacementTarget = btn_window_menu;
 			WindowMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
