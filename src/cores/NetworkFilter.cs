@@ -23,8 +23,8 @@ namespace MiriDor.cores
             foreach (string _row in _localList)
             {
                 string[] _ipRow = _row.Split('.');
-                string _maxIpAddress = "{0}.{1}.{2}.0".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
-                string _minIpAddress = "{0}.{1}.{2}.255".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
+                string _minIpAddress = "{0}.{1}.{2}.0".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
+                string _maxIpAddress = "{0}.{1}.{2}.255".TryFormat(_ipRow[0], _ipRow[1], _ipRow[2]);
                 NetworkFilterInfo _filter = new NetworkFilterInfo();
                 _filter.ItemNumber = "*";
                 _filter.Type = 0;
@@ -32,10 +32,10 @@ namespace MiriDor.cores
                 _filter.LimitIp = 1;
                 _filter.IpAddressString = _row;
                 _filter.IpAddress = CoreHelper.inet_addr(_row);
-                _filter.IpAddressMin = CoreHelper.inet_addr(_maxIpAddress);
-                _filter.IpAddressMax = CoreHelper.inet_addr(_minIpAddress);
-                _filter.IpAddressMinV5 = CoreHelper.IPAddressToLong(_maxIpAddress);
-                _filter.IpAddressMaxV5 = CoreHelper.IPAddressToLong(_minIpAddress);
+                _filter.IpAddressMin = CoreHelper.inet_addr(_minIpAddress);
+                _filter.IpAddressMax = CoreHelper.inet_addr(_maxIpAddress);
+                _filter.IpAddressMinV5 = CoreHelper.IPAddressToLong(_minIpAddress);
+                _filter.IpAddressMaxV5 = CoreHelper.IPAddressToLong(_maxIpAddress);
                 _filter.LimitPort = 0;
                 CoreLogHelper.Output("LocalIPAddress > " + _row);
                 Add(_filter);
@@ -285,18 +285,18 @@ namespace MiriDor.cores
                     System.IO.File.WriteAllText(_hostsPath, "#wuyouip hosts", Encoding.UTF8);
                 }
                 System.IO.File.SetAttributes(_hostsPath, System.IO.File.GetAttributes(_hostsPath) & ~System.IO.FileAttributes.ReadOnly);
-                string[] _hostFilter = System.IO.File.ReadAllLines(_hostsPath);
-                foreach (string _row2 in _hostFilter)
+                string[] _hostsLines = System.IO.File.ReadAllLines(_hostsPath);
+                foreach (string _line in _hostsLines)
                 {
-                    if (_row2 == "" || _row2.Length < 2)
+                    if (_line == "" || _line.Length < 2)
                     {
                         continue;
                     }
-                    if (_row2.Substring(0, 1) == "#")
+                    if (_line.Substring(0, 1) == "#")
                     {
                         continue;
                     }
-                    string _row = _row2.TryReplaceSpace(",");
+                    string _row = _line.TryReplaceSpace(",");
                     _row = _row.TryReplaceTab(",");
                     string[] _item = _row.Split(',');
                     _fileList.Add(new HostsInfo()
@@ -325,7 +325,7 @@ namespace MiriDor.cores
                     }
                 }
                 // The file keeps its other lines; only the mappings of the domains set here are replaced.
-                System.IO.File.WriteAllText(_hostsPath, string.Join(Environment.NewLine, _hostFilter.Where(w => w.StartsWith("#") || !_list.Any(a => w.TryReplaceSpace(",").TryReplaceTab(",").Split(',').ElementAtOrDefault(1) == a.Domain))), new UTF8Encoding(false));
+                System.IO.File.WriteAllText(_hostsPath, string.Join(Environment.NewLine, _hostsLines.Where(w => w.StartsWith("#") || !_list.Any(a => w.TryReplaceSpace(",").TryReplaceTab(",").Split(',').ElementAtOrDefault(1) == a.Domain))), new UTF8Encoding(false));
                 foreach (HostsInfo _host in _list)
                 {
                     System.IO.File.AppendAllText(_hostsPath, Environment.NewLine + _host.IPAddress + "    " + _host.Domain, Encoding.UTF8);
