@@ -174,7 +174,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.PostHttpWebRequest");
-                return new APIResponseData() { result = 500, message = e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = e.Message };
             }
         }
 
@@ -188,7 +188,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.Post");
-                return new APIResponseData() { result = 500, message = e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = e.Message };
             }
         }
 
@@ -204,11 +204,11 @@ namespace MiriDor.cores
                 if (ret.result == 0)
                 {
                     var serverTimeStr = ret.data.ToString();
-                    var timeDiff1 = sw.Elapsed.TotalSeconds;
+                    var requestSeconds = sw.Elapsed.TotalSeconds;
                     var serverTime = Convert.ToInt64(serverTimeStr);
                     var currentTime = CoreHelper.GetTimeStampSecond();
                     ServerTime = serverTime;
-                    ServerTimeDiff = serverTime - (currentTime - (long)timeDiff1);
+                    ServerTimeDiff = serverTime - (currentTime - (long)requestSeconds);
                 }
             }
             catch (Exception e)
@@ -231,7 +231,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.Login");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -245,7 +245,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.Logout");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -262,7 +262,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.KeepAlive");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -277,7 +277,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetNodes");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -292,7 +292,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.RequestNode");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -306,7 +306,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.UpdateNode");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -320,7 +320,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.ReleaseNode");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -334,7 +334,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.ReleaseNode");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -348,7 +348,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetLineRegions");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -362,7 +362,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.SaveLineConfig");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -376,7 +376,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.ItemProcessQuery");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -390,7 +390,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.SaveProcess");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -404,7 +404,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.SyncProcess");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -418,7 +418,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.ReadProcess");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -432,7 +432,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetEmpowers");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -446,7 +446,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetDevices");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -460,7 +460,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.RefreshEmpower");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -474,7 +474,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetEmpower");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -491,7 +491,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.RemoveEmpowerBind");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -508,7 +508,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.RemoveDevice");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -522,7 +522,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.AllotEmpower");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -536,7 +536,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.ItemProcessQuery");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -551,7 +551,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.SaveItemProcessConfig");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -565,7 +565,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.SaveDeviceRemark");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
 
@@ -579,7 +579,7 @@ namespace MiriDor.cores
             catch (Exception e)
             {
                 CoreLogHelper.Exception(e, "APIRequest.GetC2SKey");
-                return new APIResponseData() { result = 500, message = "程序错误，" + e.Message };
+                return new APIResponseData() { result = APIResultStatus.Error, message = "程序错误，" + e.Message };
             }
         }
     }
