@@ -310,8 +310,8 @@ namespace MiriDor
                 TheFolder = new DirectoryInfo( Path );
                 if( Directory.Exists( Path ) )
                 {
-                    FileInfo[] Files1 = TheFolder.GetFiles();
-                    foreach( FileInfo NextFile in Files1 )
+                    FileInfo[] Files = TheFolder.GetFiles();
+                    foreach( FileInfo NextFile in Files )
                     {
                         if( NextFile.CreationTime < time )
                         {
