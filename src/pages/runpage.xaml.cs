@@ -519,7 +519,7 @@ namespace MiriDor.pages
             List<GridNodeInfo> _grids = NodeManage.GridList.Where(w => w.RowIsCheck).ToList();
             foreach (var item in _grids)
             {
-                // The second argument is true here, while GirdCheckedExitProcess passes false for
+                // The second argument is true here, while GridCheckedExitProcess passes false for
                 // the same call.
                 ProcessMonitor.ExitProcessForGroup(item.ProcessGroupId, true);
                 item.StopNetworkCheck();
@@ -586,14 +586,14 @@ namespace MiriDor.pages
         }
 
         /// <summary>
-        /// With exit handling disabled, only ticked rows are ended through GirdCheckedExitProcess;
+        /// With exit handling disabled, only ticked rows are ended through GridCheckedExitProcess;
         /// otherwise the user confirms before every process ends.
         /// </summary>
         private void menu_process_exit_all_Click(object sender, RoutedEventArgs e)
         {
             if (CoreConfig.disableProcessExitHandle)
             {
-                GirdCheckedExitProcess();
+                GridCheckedExitProcess();
             }
             else
             {
@@ -659,7 +659,7 @@ namespace MiriDor.pages
             // tick-only path, with no confirmation.
             if (CoreConfig.disableProcessExitHandle)
             {
-                GirdCheckedExitProcess();
+                GridCheckedExitProcess();
             }
             else
             {
@@ -1191,14 +1191,14 @@ namespace MiriDor.pages
             }
             // Any value other than "simulator" or "custom" counts as a named project, so the first
             // entry gets the tick.
-            MenuItem _item_switch_1 = (MenuItem)itemProcessSwitchMenu.Items[0];
-            _item_switch_1.Icon = CoreConfig.userEmpowerItem != "simulator" && CoreConfig.userEmpowerItem != "custom" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
+            MenuItem _item_switch_item = (MenuItem)itemProcessSwitchMenu.Items[0];
+            _item_switch_item.Icon = CoreConfig.userEmpowerItem != "simulator" && CoreConfig.userEmpowerItem != "custom" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
 
-            MenuItem _item_switch_2 = (MenuItem)itemProcessSwitchMenu.Items[1];
-            _item_switch_2.Icon = CoreConfig.userEmpowerItem == "simulator" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
+            MenuItem _item_switch_simulator = (MenuItem)itemProcessSwitchMenu.Items[1];
+            _item_switch_simulator.Icon = CoreConfig.userEmpowerItem == "simulator" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
 
-            MenuItem _item_switch_3 = (MenuItem)itemProcessSwitchMenu.Items[2];
-            _item_switch_3.Icon = CoreConfig.userEmpowerItem == "custom" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
+            MenuItem _item_switch_custom = (MenuItem)itemProcessSwitchMenu.Items[2];
+            _item_switch_custom.Icon = CoreConfig.userEmpowerItem == "custom" ? CoreHelper.GetResourcesIcon("icon_menu_check") : null;
 
             itemProcessSwitchMenu.PlacementTarget = btn_item_process_switch;
             itemProcessSwitchMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Top;
@@ -1382,7 +1382,7 @@ namespace MiriDor.pages
             // Counts elapsed minutes: with a timer of 5 the count climbs 0 to 5 over five sleeps,
             // so the first switch comes after 5 minutes and, since the switching minute resets to
             // 0 without counting, later ones every 6 minutes.
-            int _thread_count = 0;
+            int _minuteCount = 0;
             while (true)
             {
                 try
@@ -1391,9 +1391,9 @@ namespace MiriDor.pages
                     {
                         // Outside "v5" mode the count keeps climbing without switching, so a
                         // switch follows at the first check after the mode becomes "v5".
-                        if (_thread_count >= CoreConfig.autoSwitchTimer && CoreConfig.proxyProtocolMode == "v5")
+                        if (_minuteCount >= CoreConfig.autoSwitchTimer && CoreConfig.proxyProtocolMode == "v5")
                         {
-                            _thread_count = 0;
+                            _minuteCount = 0;
                             if (NodeManage.GridList.Count() > 0)
                             {
                                 this.Dispatcher.Invoke(new Action(() =>
@@ -1412,7 +1412,7 @@ namespace MiriDor.pages
                         }
                         else
                         {
-                            _thread_count++;
+                            _minuteCount++;
                         }
                     }
                 }
@@ -1450,7 +1450,7 @@ namespace MiriDor.pages
         /// Ends the process groups of ticked rows, passing false as the second argument, with a 250
         /// ms pause between groups; rows are not removed or their checks stopped here.
         /// </summary>
-        private void GirdCheckedExitProcess()
+        private void GridCheckedExitProcess()
         {
             List<GridNodeInfo> _grids = NodeManage.GridList.Where(w => w.RowIsCheck).ToList();
             if (_grids.Count == 0)
