@@ -126,7 +126,7 @@ namespace MiriDor.pages
         private void doSubmitTimer()
         {
 
-            var inTimer = new Random().Next(5, 30);
+            var secondsLeft = new Random().Next(5, 30);
             while (true)
             {
                 // A newer doSubmit has started its own countdown, so this one ends without touching the page.
@@ -140,10 +140,10 @@ namespace MiriDor.pages
                     }));
                     break;
                 }
-                SetMessage($"{inTimer}秒后执行登录");
-                inTimer--;
+                SetMessage($"{secondsLeft}秒后执行登录");
+                secondsLeft--;
 
-                if (inTimer < 0)
+                if (secondsLeft < 0)
                 {
                     SetMessage("正在执行登录...");
                     this.Dispatcher.Invoke(new Action(() =>
@@ -151,28 +151,28 @@ namespace MiriDor.pages
                         btn_cancel.Visibility = Visibility.Hidden;
                     }));
 
-                    var signinResP = APIRequest.Login();
+                    var signinResponse = APIRequest.Login();
 
                     this.Dispatcher.Invoke(new Action(() =>
                     {
 
-                        if (signinResP.result == 0)
+                        if (signinResponse.result == 0)
                         {
-                            var signinRes = CoreHelper.JsonToObject<LoginInfoV1>(signinResP.data);
-                            CoreConfig.userIdentityToken = signinRes.Token;
-                            CoreConfig.userIdentitySessionId = signinRes.SessionId;
-                            CoreConfig.deviceUniqueId = signinRes.DeviceSign;
-                            CoreConfig.deviceRemark = signinRes.DeviceRemark;
-                            CoreConfig.userDeviceId = signinRes.DeviceId;
-                            CoreConfig.userEmpowerId = signinRes.EmpowerId;
-                            CoreConfig.userEmpowerExpire = signinRes.EmpowerExpire;
-                            CoreConfig.userLineType = signinRes.LineType;
-                            CoreConfig.userLineRegions = signinRes.LineRegions;
-                            CoreConfig.userWindowLimit = signinRes.WindowLimit;
-                            CoreConfig.agentQQ = signinRes.AgentQQ;
-                            CoreConfig.userEmpowerOrder = signinRes.EmpowerOrder;
-                            CoreConfig.userEmpowerItem = signinRes.EmpowerItem;
-                            CoreConfig.userEmpowerItemName = signinRes.EmpowerItemName;
+                            var loginInfo = CoreHelper.JsonToObject<LoginInfoV1>(signinResponse.data);
+                            CoreConfig.userIdentityToken = loginInfo.Token;
+                            CoreConfig.userIdentitySessionId = loginInfo.SessionId;
+                            CoreConfig.deviceUniqueId = loginInfo.DeviceSign;
+                            CoreConfig.deviceRemark = loginInfo.DeviceRemark;
+                            CoreConfig.userDeviceId = loginInfo.DeviceId;
+                            CoreConfig.userEmpowerId = loginInfo.EmpowerId;
+                            CoreConfig.userEmpowerExpire = loginInfo.EmpowerExpire;
+                            CoreConfig.userLineType = loginInfo.LineType;
+                            CoreConfig.userLineRegions = loginInfo.LineRegions;
+                            CoreConfig.userWindowLimit = loginInfo.WindowLimit;
+                            CoreConfig.agentQQ = loginInfo.AgentQQ;
+                            CoreConfig.userEmpowerOrder = loginInfo.EmpowerOrder;
+                            CoreConfig.userEmpowerItem = loginInfo.EmpowerItem;
+                            CoreConfig.userEmpowerItemName = loginInfo.EmpowerItemName;
 
                             CoreConfig.SetString("DeviceRemark", CoreConfig.deviceRemark);
                             CoreConfig.SetString("DeviceUniqueId", CoreConfig.deviceUniqueId);
@@ -182,7 +182,7 @@ namespace MiriDor.pages
                             CoreConfig.AddUsernameList(CoreConfig.username);
                             CoreConfig.Save();
 
-                            var processRuleList = CoreHelper.ProcessRuleParse(signinRes.ProcessRules);
+                            var processRuleList = CoreHelper.ProcessRuleParse(loginInfo.ProcessRules);
                             if (processRuleList.Count > 0)
                             {
                                 CoreRun.ProcessRuleList = processRuleList;
@@ -204,11 +204,11 @@ namespace MiriDor.pages
                         }
                         else
                         {
-                            SetMessage(string.Format("登录失败[{0}]", signinResP.result));
+                            SetMessage(string.Format("登录失败[{0}]", signinResponse.result));
                             EnableControl(true);
 
                             var errInfo = "登录失败\r\n";
-                            switch (signinResP.result)
+                            switch (signinResponse.result)
                             {
                                 case APIResultStatus.UserSigninFail:
                                     errInfo += "账户名称或账户密码错误";
@@ -223,12 +223,12 @@ namespace MiriDor.pages
                                     errInfo += "创建安全口令失败";
                                     break;
                                 default:
-                                    errInfo += signinResP.message;
+                                    errInfo += signinResponse.message;
                                     break;
 
                             }
 
-                            if ((signinResP.result == APIResultStatus.DeviceOnline || signinResP.result == APIResultStatus.Error) && doSubmitTimerTry < 66)
+                            if ((signinResponse.result == APIResultStatus.DeviceOnline || signinResponse.result == APIResultStatus.Error) && doSubmitTimerTry < 66)
                             {
                                 doSubmitTimerTry++;
                                 doSubmit();
@@ -237,10 +237,9 @@ namespace MiriDor.pages
                             else
                             {
                                 doSubmitTimerTry = 0;
-                                if (signinResP.result == APIResultStatus.DeviceOnline)
+                                if (signinResponse.result == APIResultStatus.DeviceOnline)
                                 {
-                                    MessageBoxResult result = CoreMessageHelper.Confirm(errInfo, "无虑包机");
-                                    if (result == MessageBoxResult.OK)
+                                    if (CoreMessageHelper.Confirm(errInfo, "无虑包机") == MessageBoxResult.OK)
                                     {
                                         CoreConfig.SetString("DeviceUniqueId", "");
                                         CoreConfig.SetString("DeviceUniqueId", "", "config.ini", $"acc_{CoreConfig.username}");
