@@ -77,11 +77,11 @@ namespace MiriDor.pages
         {
             try
             {
-                APIResponseData resultV = APIRequest.GetDevices();
+                APIResponseData response = APIRequest.GetDevices();
 
-                if (resultV.result == 0)
+                if (response.result == 0)
                 {
-                    List<DeviceInfoV1> rows = CoreHelper.JsonToObject<List<DeviceInfoV1>>(resultV.data);
+                    List<DeviceInfoV1> rows = CoreHelper.JsonToObject<List<DeviceInfoV1>>(response.data);
                     this.Dispatcher.Invoke(delegate
                     {
                         GridList.Clear();
@@ -93,7 +93,7 @@ namespace MiriDor.pages
                     });
                     HideLoading();
                 }
-                else ShowLoading("数据加载失败[{0}]".TryFormat(resultV.result), true);
+                else ShowLoading("数据加载失败[{0}]".TryFormat(response.result), true);
             }
             catch (Exception ex)
             {
@@ -150,8 +150,8 @@ namespace MiriDor.pages
             int fail = 0;
             foreach (long id in ids)
             {
-                APIResponseData resultV = APIRequest.RemoveDevice(id);
-                if (resultV.result == 0) success++;
+                APIResponseData response = APIRequest.RemoveDevice(id);
+                if (response.result == 0) success++;
                 else fail++;
             }
             this.Dispatcher.Invoke(delegate

@@ -93,11 +93,11 @@ namespace MiriDor.pages
             {
                 // Runs off the UI thread. A result of 0 means success, and in that case data holds
                 // a JSON array of rows.
-                APIResponseData resultV = APIRequest.GetEmpowers();
+                APIResponseData response = APIRequest.GetEmpowers();
 
-                if (resultV.result == 0)
+                if (response.result == 0)
                 {
-                    List<EmpowerInfoV1> rows = CoreHelper.JsonToObject<List<EmpowerInfoV1>>(resultV.data);
+                    List<EmpowerInfoV1> rows = CoreHelper.JsonToObject<List<EmpowerInfoV1>>(response.data);
                     // The bound grid reacts to changes in the ObservableCollection, so the
                     // collection is changed only on the UI thread.
                     this.Dispatcher.Invoke(delegate
@@ -117,7 +117,7 @@ namespace MiriDor.pages
                     });
                     HideLoading();
                 }
-                else ShowLoading("数据加载失败[{0}]".TryFormat(resultV.result), true);
+                else ShowLoading("数据加载失败[{0}]".TryFormat(response.result), true);
             }
             catch (Exception ex)
             {
@@ -214,11 +214,11 @@ namespace MiriDor.pages
         {
             try
             {
-                Dictionary<long, long> ws = (Dictionary<long, long>)pParams;
-                foreach (KeyValuePair<long, long> item in ws)
+                Dictionary<long, long> empowerDeviceIds = (Dictionary<long, long>)pParams;
+                foreach (KeyValuePair<long, long> item in empowerDeviceIds)
                 {
-                    APIResponseData resultV = APIRequest.RemoveEmpowerBind(item.Value, item.Key);
-                    Console.WriteLine(resultV);
+                    APIResponseData response = APIRequest.RemoveEmpowerBind(item.Value, item.Key);
+                    Console.WriteLine(response);
                 }
             }
             catch { }
@@ -270,13 +270,13 @@ namespace MiriDor.pages
                         ShowPanelAllotLoading();
                         // Called synchronously on the UI thread with this machine's device id and
                         // the chosen order, so the click handler waits for the reply.
-                        APIResponseData resultV = APIRequest.AllotEmpower(CoreConfig.userDeviceId, data.Order);
+                        APIResponseData response = APIRequest.AllotEmpower(CoreConfig.userDeviceId, data.Order);
                         // Success is checked at two levels: result is the status of the request,
                         // and MessageCode inside data is the outcome of the assignment itself.
-                        if (resultV.result == 0)
+                        if (response.result == 0)
                         {
                             HidePanelAllotLoading();
-                            AllotEmpower model = resultV.data.TryToJsonForModel<AllotEmpower>();
+                            AllotEmpower model = response.data.TryToJsonForModel<AllotEmpower>();
 
                             if (model.MessageCode == 0)
                             {
@@ -296,11 +296,11 @@ namespace MiriDor.pages
 
                                 // An empty rule list leaves the saved process list as it was. Only
                                 // a non-empty list replaces it, both in memory and on disk.
-                                List<string> pRulesList = CoreHelper.ProcessRuleParse(model.ProcessRules, false);
-                                if (pRulesList.Count > 0)
+                                List<string> processRuleList = CoreHelper.ProcessRuleParse(model.ProcessRules, false);
+                                if (processRuleList.Count > 0)
                                 {
-                                    CoreRun.ProcessRuleList = pRulesList;
-                                    CoreConfig.proxyProcessNameList = pRulesList;
+                                    CoreRun.ProcessRuleList = processRuleList;
+                                    CoreConfig.proxyProcessNameList = processRuleList;
                                     CoreConfig.SaveProxyProcessNameList();
                                 }
 
@@ -324,7 +324,7 @@ namespace MiriDor.pages
                         else
                         {
                             HidePanelAllotLoading();
-                            CoreMessageHelper.Alert("授权分配执行失败[{0}]\r\n{1}".TryFormat(resultV.result, resultV.message), "无虑包机");
+                            CoreMessageHelper.Alert("授权分配执行失败[{0}]\r\n{1}".TryFormat(response.result, response.message), "无虑包机");
                         }
                     }
                     else
