@@ -98,11 +98,11 @@ namespace MiriDor.pages
                     // Process-wide setting that lets the following HTTPS request use TLS 1.0, 1.1
                     // or 1.2.
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    using (WebClient WebClientObject = new WebClient())
+                    using (WebClient webClient = new WebClient())
                     {
                         // The session id is escaped so that any character in it stays part of a
                         // single query value.
-                        string result = WebClientObject.DownloadString(UserServer + "/AgentInfor/GetAgentInforBySession?AgentSessionId=" + Uri.EscapeDataString(CoreConfig.agentSessionId));
+                        string result = webClient.DownloadString(UserServer + "/AgentInfor/GetAgentInforBySession?AgentSessionId=" + Uri.EscapeDataString(CoreConfig.agentSessionId));
                         Dictionary<string, object> resultJson = CoreHelper.JsonToObject<Dictionary<string, object>>(result);
 
                         string agentQQNumber = resultJson["agentQQNumber"].ToString();
@@ -272,12 +272,12 @@ namespace MiriDor.pages
             try
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                using (WebClient WebClientObject = new WebClient())
+                using (WebClient webClient = new WebClient())
                 {
                     // The reply is a JSON object in which result is a status and code is the
                     // token. The send counts as successful only when result is 0 and the token is
                     // non-empty.
-                    string result = WebClientObject.DownloadString(UserServer + "/AgentInfor/SmsByPhone?Phone=" + _username);
+                    string result = webClient.DownloadString(UserServer + "/AgentInfor/SmsByPhone?Phone=" + _username);
                     Dictionary<string, object> resultJson = CoreHelper.JsonToObject<Dictionary<string, object>>(result);
                     int resultInt = resultJson["result"].TryToInt(0);
                     string resultIssue = resultJson["code"].ToString();
@@ -293,16 +293,16 @@ namespace MiriDor.pages
                     }
                     else
                     {
-                        string _errorMsg = "";
+                        string errorMsg = "";
                         // Only statuses 1020 and 1021 get a message; any other status leaves
-                        // _errorMsg empty.
+                        // errorMsg empty.
                         switch (resultInt)
                         {
                             case 1020:
-                                _errorMsg = "短信验证码发送失败\r\n手机号码已经被注册";
+                                errorMsg = "短信验证码发送失败\r\n手机号码已经被注册";
                                 break;
                             case 1021:
-                                _errorMsg = "短信验证码发送失败，请重试\r\n如多次发送失败，请尝试更换手机号码";
+                                errorMsg = "短信验证码发送失败，请重试\r\n如多次发送失败，请尝试更换手机号码";
                                 break;
                         }
                         // Cleared without starting a countdown, so the user can try again
@@ -311,7 +311,7 @@ namespace MiriDor.pages
 
                         this.Dispatcher.Invoke(delegate
                         {
-                            CoreMessageHelper.Warning(_errorMsg, "无虑包机");
+                            CoreMessageHelper.Warning(errorMsg, "无虑包机");
                             btn_sendPhoneMessage.Content = "发送短信";
                             btn_sendPhoneMessage.IsEnabled = true;
                         });
@@ -380,14 +380,14 @@ namespace MiriDor.pages
                     smsMD5Code = _verificationCodeIssue,
                 };
 
-                string json2 = CoreHelper.JsonToString(formObject);
+                string json = CoreHelper.JsonToString(formObject);
                 string urlString = UserServer + "/BasUserInfor/PCUserRegister";
 
                 try
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-                    byte[] postData = System.Text.Encoding.UTF8.GetBytes(json2);//编码，尤其是汉字，事先要看下抓取网页的编码方式
+                    byte[] postData = System.Text.Encoding.UTF8.GetBytes(json);//编码，尤其是汉字，事先要看下抓取网页的编码方式
 
                     using WebClient webClient = new WebClient();
                     webClient.Headers.Add("Content-Type", "application/json");//采取POST方式必须加的header，如果改为GET方式的话就去掉这句话即可
