@@ -46,7 +46,7 @@ namespace MiriDor.windows
         /// Cache expiry for DataList. It starts 120 seconds in the past so the first GetLineRegions
         /// call always fetches.
         /// </summary>
-        private DateTime GetLineRegionsLastTime = DateTime.Now.AddSeconds(-120);
+        private DateTime GetLineRegionsNextTime = DateTime.Now.AddSeconds(-120);
 
         /// <summary>
         /// Filled on the UI thread by btn_save_Click and read by SaveConfigThread. They reach
@@ -121,7 +121,7 @@ namespace MiriDor.windows
         /// </summary>
         private void GetLineRegions()
         {
-            if (GetLineRegionsLastTime <= DateTime.Now)
+            if (GetLineRegionsNextTime <= DateTime.Now)
             {
                 ListBox_LineProvince.Items.Clear();
                 ListBox_LineProvince.Items.Add("数据加载中...");
@@ -142,13 +142,13 @@ namespace MiriDor.windows
             {
                 var resp = APIRequest.GetLineRegions();
                 // Only result 0 replaces the data and moves the expiry forward. A failed result or
-                // an exception leaves GetLineRegionsLastTime as it was, so the next call fetches
+                // an exception leaves GetLineRegionsNextTime as it was, so the next call fetches
                 // again.
                 if (resp.result == 0)
                 {
                     DataList.Clear();
                     DataList = CoreHelper.JsonToObject<List<LineRegionInfo>>(resp.data);
-                    GetLineRegionsLastTime = DateTime.Now.AddSeconds(60);
+                    GetLineRegionsNextTime = DateTime.Now.AddSeconds(60);
                     SetLineProvinceItems();
                 }
                 else
@@ -228,8 +228,8 @@ namespace MiriDor.windows
                     citys.Add(row.RegionCity);
                     // Counts matching rows across all of DataList by city code, not only the rows
                     // of this province.
-                    int pcount = DataList.Where(w => w.RegionCity == row.RegionCity).Count();
-                    ListBox_LineCity.Items.Add(new ListBoxItem() { Content = "{0}({1})".TryFormat(row.RegionCityName, pcount), Tag = row.RegionCity, ToolTip = row.RegionCityName });
+                    int ccount = DataList.Where(w => w.RegionCity == row.RegionCity).Count();
+                    ListBox_LineCity.Items.Add(new ListBoxItem() { Content = "{0}({1})".TryFormat(row.RegionCityName, ccount), Tag = row.RegionCity, ToolTip = row.RegionCityName });
 
                     if (row.RegionCity == CoreConfig.userLineCity) lastSelectIndex = itemIndex;
                     itemIndex++;

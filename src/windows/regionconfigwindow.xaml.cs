@@ -43,7 +43,7 @@ namespace MiriDor.windows
         /// load fetch. A successful fetch moves it 60 seconds ahead, so reloads within that minute
         /// redraw from DataList.
         /// </summary>
-        private DateTime GetLineRegionsLastTime = DateTime.Now.AddSeconds(-120);
+        private DateTime GetLineRegionsNextTime = DateTime.Now.AddSeconds(-120);
 
         public RegionConfigWindow()
         {
@@ -81,7 +81,7 @@ namespace MiriDor.windows
         /// </summary>
         private void GetLineRegions()
         {
-            if (GetLineRegionsLastTime <= DateTime.Now)
+            if (GetLineRegionsNextTime <= DateTime.Now)
             {
                 this.ListBox_LineProvince.Items.Clear();
                 ListBox_LineProvince.Items.Add(new ListBoxItem() { Content = "数据加载中...", IsEnabled = false });
@@ -115,7 +115,7 @@ namespace MiriDor.windows
 
                     // userLineRegions holds the previously saved district numbers as a comma list,
                     // the same format btn_save_Click writes.
-                    string[] ls = CoreConfig.userLineRegions.Split(',');
+                    string[] savedRegions = CoreConfig.userLineRegions.Split(',');
 
                     foreach (var row in DataList)
                     {
@@ -125,12 +125,12 @@ namespace MiriDor.windows
                         row.Load = (double)row.NodeAllotCount / (double)(row.NodeLoad * row.NodeCount) * 100;
                         // A district starts checked only if it was saved before and is not under
                         // maintenance (RegionState other than 0).
-                        row.IsChecked = (row.RegionState == 0 && ls.Contains(row.RegionNumber));
+                        row.IsChecked = (row.RegionState == 0 && savedRegions.Contains(row.RegionNumber));
                     }
 
                     // Only a successful response reaches here, so after a failure the time is
                     // unchanged and the next call fetches again.
-                    GetLineRegionsLastTime = DateTime.Now.AddSeconds(60);
+                    GetLineRegionsNextTime = DateTime.Now.AddSeconds(60);
                     SetLineRegions();
                 }
                 else
@@ -191,33 +191,33 @@ namespace MiriDor.windows
                 {
                     if (provinces.Keys.Contains(row.RegionProvince))
                     {
-                        var row_1 = provinces[row.RegionProvince];
-                        row.ProvinceListBoxItem = (ListBoxItem)row_1[0];
-                        row.ProvinceCheckBox = (CheckBox)row_1[1];
+                        var provinceControls = provinces[row.RegionProvince];
+                        row.ProvinceListBoxItem = (ListBoxItem)provinceControls[0];
+                        row.ProvinceCheckBox = (CheckBox)provinceControls[1];
                     }
                     else
                     {
-                        // count_1 is every district in the province and count_2 the checked ones.
-                        // count_1 is at least 1 because the current row is included.
-                        int count_1 = DataList.Where(w => w.RegionProvince == row.RegionProvince).Count();
-                        int count_2 = DataList.Where(w => w.RegionProvince == row.RegionProvince && w.IsChecked == true).Count();
-                        var row_1 = new ListBoxItem()
+                        // totalCount is every district in the province and checkedCount the checked ones.
+                        // totalCount is at least 1 because the current row is included.
+                        int totalCount = DataList.Where(w => w.RegionProvince == row.RegionProvince).Count();
+                        int checkedCount = DataList.Where(w => w.RegionProvince == row.RegionProvince && w.IsChecked == true).Count();
+                        var provinceItem = new ListBoxItem()
                         {
-                            Content = "{0}({1})".TryFormat(row.RegionProvinceName, count_1),
+                            Content = "{0}({1})".TryFormat(row.RegionProvinceName, totalCount),
                             Tag = row.RegionProvince,
                             ToolTip = row.RegionProvinceName,
                             Height = 20
                         };
-                        ListBox_LineProvince.Items.Add(row_1);
+                        ListBox_LineProvince.Items.Add(provinceItem);
 
                         // Tri-state seed from the flags: with 5 districts, 0 checked gives false,
                         // 3 gives null (indeterminate) and 5 gives true.
                         bool? state = false;
-                        if (count_1 == count_2)
+                        if (totalCount == checkedCount)
                         {
                             state = true;
                         }
-                        else if (count_2 > 0 && count_2 < count_1)
+                        else if (checkedCount > 0 && checkedCount < totalCount)
                         {
                             state = null;
                         }
@@ -237,9 +237,9 @@ namespace MiriDor.windows
                         this.ListBox_LineProvinceCheckBox.RegisterName("province" + row.RegionProvince, checkbox);
                         this.ListBox_LineProvinceCheckBox.Children.Add(checkbox);
 
-                        row.ProvinceListBoxItem = row_1;
+                        row.ProvinceListBoxItem = provinceItem;
                         row.ProvinceCheckBox = checkbox;
-                        provinces.Add(row.RegionProvince, new List<object>() { row_1, checkbox });
+                        provinces.Add(row.RegionProvince, new List<object>() { provinceItem, checkbox });
 
                         province_index++;
                     }
@@ -248,31 +248,31 @@ namespace MiriDor.windows
                     // and the same tri-state rule as provinces.
                     if (cities.Keys.Contains(row.RegionCity))
                     {
-                        var row_2 = cities[row.RegionCity];
-                        row.CityListBoxItem = (ListBoxItem)row_2[0];
-                        row.CityCheckBox = (CheckBox)row_2[1];
+                        var cityControls = cities[row.RegionCity];
+                        row.CityListBoxItem = (ListBoxItem)cityControls[0];
+                        row.CityCheckBox = (CheckBox)cityControls[1];
                     }
                     else
                     {
-                        int count_1 = DataList.Where(w => w.RegionCity == row.RegionCity).Count();
-                        int count_2 = DataList.Where(w => w.RegionCity == row.RegionCity && w.IsChecked == true).Count();
+                        int totalCount = DataList.Where(w => w.RegionCity == row.RegionCity).Count();
+                        int checkedCount = DataList.Where(w => w.RegionCity == row.RegionCity && w.IsChecked == true).Count();
                         // The city label carries the province name as well, shown as
                         // province-city(count).
-                        var row_2 = new ListBoxItem()
+                        var cityItem = new ListBoxItem()
                         {
-                            Content = "{0}({1})".TryFormat(row.RegionProvinceName + "-" + row.RegionCityName, count_1),
+                            Content = "{0}({1})".TryFormat(row.RegionProvinceName + "-" + row.RegionCityName, totalCount),
                             Tag = row.RegionCity,
                             ToolTip = row.RegionCityName,
                             Height = 20
                         };
-                        ListBox_LineCity.Items.Add(row_2);
+                        ListBox_LineCity.Items.Add(cityItem);
 
                         bool? state = false;
-                        if (count_1 == count_2)
+                        if (totalCount == checkedCount)
                         {
                             state = true;
                         }
-                        else if (count_2 > 0 && count_2 < count_1)
+                        else if (checkedCount > 0 && checkedCount < totalCount)
                         {
                             state = null;
                         }
@@ -289,23 +289,23 @@ namespace MiriDor.windows
                         this.ListBox_LineCityCheckBox.RegisterName("city" + row.RegionCity, checkbox);
                         this.ListBox_LineCityCheckBox.Children.Add(checkbox);
 
-                        row.CityListBoxItem = row_2;
+                        row.CityListBoxItem = cityItem;
                         row.CityCheckBox = checkbox;
-                        cities.Add(row.RegionCity, new List<object>() { row_2, checkbox });
+                        cities.Add(row.RegionCity, new List<object>() { cityItem, checkbox });
 
                         city_index++;
                     }
 
                     // Every row gets its own district item, so district rows match DataList one to
                     // one, unlike the deduplicated province and city columns.
-                    ListBoxItem row_3 = new ListBoxItem()
+                    ListBoxItem regionItem = new ListBoxItem()
                     {
                         Content = row.RegionProvinceName + "-" + row.RegionName,
                         Tag = row.RegionNumber,
                         ToolTip = row.RegionName,
                         Height = 20
                     };
-                    ListBox_LineRegion.Items.Add(row_3);
+                    ListBox_LineRegion.Items.Add(regionItem);
 
                     // Status dot: maintenance (RegionState not 0) is red '维护'. Otherwise a load
                     // above 95 is orange '拥挤' and anything else green '流畅'. Load 95 from 190/200
@@ -329,24 +329,24 @@ namespace MiriDor.windows
                     // the district is up, below 100 percent and flagged. At exactly 100 it is
                     // drawn empty while the IsChecked flag keeps its loaded value, and
                     // btn_save_Click later removes checked rows at or above 100.
-                    var checkbox_1 = new CheckBox()
+                    var regionCheckBox = new CheckBox()
                     {
                         IsEnabled = row.RegionState == 0,
                         IsChecked = (row.RegionState == 0 && row.Load < 100) ? row.IsChecked : false,
                         Margin = new Thickness(3),
                         Tag = row.RegionNumber,
                     };
-                    checkbox_1.Click += RegionCheckbox_Click;
+                    regionCheckBox.Click += RegionCheckbox_Click;
 
-                    this.ListBox_LineRegionCheckBox.RegisterName("region" + row.RegionNumber, checkbox_1);
-                    this.ListBox_LineRegionCheckBox.Children.Add(checkbox_1);
+                    this.ListBox_LineRegionCheckBox.RegisterName("region" + row.RegionNumber, regionCheckBox);
+                    this.ListBox_LineRegionCheckBox.Children.Add(regionCheckBox);
 
                     // Keeps references to every control of this row; filters, search and bulk
                     // buttons toggle these directly.
-                    row.ListBoxItem = row_3;
+                    row.ListBoxItem = regionItem;
                     row.StateBorder = border;
                     row.DialEffectiveTime = dial_time;
-                    row.CheckBox = checkbox_1;
+                    row.CheckBox = regionCheckBox;
                 }
 
                 UpdateSelectCount();
@@ -471,14 +471,14 @@ namespace MiriDor.windows
             var rows = DataList.DistinctBy(d => new { d.RegionProvince }).ToArray();
             foreach (var item in rows)
             {
-                int count_1 = DataList.Where(w => w.RegionProvince == item.RegionProvince).Count();
-                int count_2 = DataList.Where(w => w.RegionProvince == item.RegionProvince && w.IsChecked == true).Count();
+                int totalCount = DataList.Where(w => w.RegionProvince == item.RegionProvince).Count();
+                int checkedCount = DataList.Where(w => w.RegionProvince == item.RegionProvince && w.IsChecked == true).Count();
                 bool? state = false;
-                if (count_1 == count_2)
+                if (totalCount == checkedCount)
                 {
                     state = true;
                 }
-                else if (count_2 > 0 && count_2 < count_1)
+                else if (checkedCount > 0 && checkedCount < totalCount)
                 {
                     state = null;
                 }
@@ -497,14 +497,14 @@ namespace MiriDor.windows
             var rows = DataList.DistinctBy(d => new { d.RegionCity }).ToArray();
             foreach (var item in rows)
             {
-                int count_1 = DataList.Where(w => w.RegionCity == item.RegionCity).Count();
-                int count_2 = DataList.Where(w => w.RegionCity == item.RegionCity && w.IsChecked == true).Count();
+                int totalCount = DataList.Where(w => w.RegionCity == item.RegionCity).Count();
+                int checkedCount = DataList.Where(w => w.RegionCity == item.RegionCity && w.IsChecked == true).Count();
                 bool? state = false;
-                if (count_1 == count_2)
+                if (totalCount == checkedCount)
                 {
                     state = true;
                 }
-                else if (count_2 > 0 && count_2 < count_1)
+                else if (checkedCount > 0 && checkedCount < totalCount)
                 {
                     state = null;
                 }
@@ -701,7 +701,7 @@ namespace MiriDor.windows
             panel_preview_list.Children.Clear();
             foreach (var row in rows)
             {
-                var row_1 = new Label()
+                var previewLabel = new Label()
                 {
                     Content = row.RegionProvinceName + "-" + row.RegionName,
                     Width = 170,
@@ -710,8 +710,8 @@ namespace MiriDor.windows
                     ToolTip = row.RegionProvinceName + "-" + row.RegionCityName + "-" + row.RegionName,
                     Margin = new Thickness(0, 0, 0, 5)
                 };
-                row_1.MouseDoubleClick += region_preview_MouseDoubleClick;
-                panel_preview_list.Children.Add(row_1);
+                previewLabel.MouseDoubleClick += region_preview_MouseDoubleClick;
+                panel_preview_list.Children.Add(previewLabel);
             }
 
             this.panel_preview.Visibility = Visibility.Visible;
@@ -771,24 +771,24 @@ namespace MiriDor.windows
             {
                 // Comma-joined district numbers, the same format read from userLineRegions on
                 // load.
-                var ls = DataList.Where(w => w.IsChecked == true).Select(s => s.RegionNumber).ToList();
-                string regions = string.Join(",", ls);
-                if (ls.Count == 0)
+                var checkedRegions = DataList.Where(w => w.IsChecked == true).Select(s => s.RegionNumber).ToList();
+                string regions = string.Join(",", checkedRegions);
+                if (checkedRegions.Count == 0)
                 {
                     CoreMessageHelper.Alert("请先选择配置地区", "无虑包机");
                     return;
                 }
 
-                var ls_max = DataList.Where(w => w.IsChecked == true && w.Load >= 100).Select(s => s.RegionName).ToList();
-                if (ls_max.Count > 0)
+                var saturatedNames = DataList.Where(w => w.IsChecked == true && w.Load >= 100).Select(s => s.RegionName).ToList();
+                if (saturatedNames.Count > 0)
                 {
-                    string str = string.Join("、", ls_max);
+                    string str = string.Join("、", saturatedNames);
                     // More than three saturated names are shortened, so five become 'A、B、C等5个地区';
                     // up to three are listed in full.
-                    if (ls_max.Count > 3) str = "{0}、{1}、{2}等{3}个地区".TryFormat(ls_max[0], ls_max[1], ls_max[2], ls_max.Count);
-                    CoreMessageHelper.Alert("以下地区负载已经饱和：\r\n{0}\r\n请选择配置其他地区，已自动排除这{1}个地区".TryFormat(str, ls_max.Count), "无虑包机");
-                    var ls_max_rows = DataList.Where(w => w.IsChecked == true && w.Load >= 100).ToList();
-                    foreach (var row in ls_max_rows)
+                    if (saturatedNames.Count > 3) str = "{0}、{1}、{2}等{3}个地区".TryFormat(saturatedNames[0], saturatedNames[1], saturatedNames[2], saturatedNames.Count);
+                    CoreMessageHelper.Alert("以下地区负载已经饱和：\r\n{0}\r\n请选择配置其他地区，已自动排除这{1}个地区".TryFormat(str, saturatedNames.Count), "无虑包机");
+                    var saturatedRows = DataList.Where(w => w.IsChecked == true && w.Load >= 100).ToList();
+                    foreach (var row in saturatedRows)
                     {
                         row.IsChecked = false;
                         row.CheckBox.IsChecked = false;
@@ -801,7 +801,7 @@ namespace MiriDor.windows
 
                 // With three or fewer districts the user is warned that IPs may be allotted more
                 // than once; Cancel leaves the selection unsaved.
-                if (ls.Count <= 3)
+                if (checkedRegions.Count <= 3)
                 {
                     if (CoreMessageHelper.Confirm("当前配置所选地区较少\r\n地区维护或资源较少的情况下，IP存在重复分配的可能\r\n是否继续保存分配", "无虑包机") == MessageBoxResult.Cancel)
                     {
