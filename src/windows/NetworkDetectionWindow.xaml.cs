@@ -29,7 +29,7 @@ namespace MiriDor.windows
         /// </summary>
         private string RegionName = "";
         private string IpAddress = "";
-        private string IpAddressMask = "";
+        private string IpAddressCover = "";
         private int Port = 0;
         private string Account = "";
         private string Password = "";
@@ -57,14 +57,14 @@ namespace MiriDor.windows
         {
             RegionName = pRegionName;
             IpAddress = pIpAddress;
-            IpAddressMask = pIpAddressCover;
+            IpAddressCover = pIpAddressCover;
             Port = pPort;
             Account = pAccount;
             Password = pPassword;
 
             // The header shows the cover string passed in; the real address is used only for the
             // ping and the SOCKS5 check.
-            this.label_ipaddress.Content = RegionName + " - " + IpAddressMask;
+            this.label_ipaddress.Content = RegionName + " - " + IpAddressCover;
 
             new System.Threading.Thread(RunDetection).Start();
             GetIpAddressLocation();
@@ -164,9 +164,7 @@ namespace MiriDor.windows
                 {
                     try
                     {
-                        bool socks5Ping = false;
-
-                        socks5Ping = CoreHelper.CheckSocks5(IpAddress, Port, Account, Password);
+                        bool socks5Ping = CoreHelper.CheckSocks5(IpAddress, Port, Account, Password);
 
                         if (socks5Ping)
                         {

@@ -27,7 +27,7 @@ namespace MiriDor.windows
         /// Created on the UI thread, so its Tick runs there; OpenShow sets the five-second interval
         /// and starts it.
         /// </summary>
-        private DispatcherTimer SecondTimer = new DispatcherTimer();
+        private DispatcherTimer RefreshTimer = new DispatcherTimer();
 
         /// <summary>
         /// Bound as the grid's ItemsSource, and rows are matched only by pid, so a row that stays
@@ -48,7 +48,7 @@ namespace MiriDor.windows
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Any way of closing stops the timer; after the close button it is already null.
-            SecondTimer?.Stop();
+            RefreshTimer?.Stop();
         }
 
 
@@ -67,8 +67,8 @@ namespace MiriDor.windows
         private void btn_window_close_Click(object sender, RoutedEventArgs e)
         {
             // Stopping first keeps further ticks from refreshing a window that is going away.
-            SecondTimer.Stop();
-            SecondTimer = null;
+            RefreshTimer.Stop();
+            RefreshTimer = null;
             Close();
         }
 
@@ -84,16 +84,16 @@ namespace MiriDor.windows
 
             gridRefresh();
 
-            SecondTimer.Tick += SecondTimer_Tick;
-            SecondTimer.Interval = new TimeSpan(0, 0, 0, 5);
-            SecondTimer.Start();
+            RefreshTimer.Tick += RefreshTimer_Tick;
+            RefreshTimer.Interval = new TimeSpan(0, 0, 0, 5);
+            RefreshTimer.Start();
 
             // ShowDialog blocks until the window closes, while the timer keeps refreshing.
             ShowDialog();
         }
 
 
-        private void SecondTimer_Tick(object sender, EventArgs e)
+        private void RefreshTimer_Tick(object sender, EventArgs e)
         {
             gridRefresh();
         }
