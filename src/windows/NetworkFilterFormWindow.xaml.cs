@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Input;
+using MiriDor.cores.StaticCall;
 using MiriDor.models;
 using MiriDor.windows;
 using System.Windows.Controls;
@@ -80,14 +81,14 @@ namespace MiriDor.windows
             // Domain rules (type 3) keep their domain in the ipaddress field, so that one field
             // fills either the domain box or the IP box. The enabled states here match what
             // combobox_type_DropDownClosed sets.
-            text_domain.Text = pData.type == 3 ? pData.ipaddress : "";
-            text_domain.IsEnabled = pData.type == 3;
+            text_domain.Text = pData.type == (int)ProtocolMode.domain ? pData.ipaddress : "";
+            text_domain.IsEnabled = pData.type == (int)ProtocolMode.domain;
 
-            text_ipaddress.Text = pData.type == 3 ? "" : pData.ipaddress;
-            text_ipaddress.IsEnabled = pData.type != 3;
+            text_ipaddress.Text = pData.type == (int)ProtocolMode.domain ? "" : pData.ipaddress;
+            text_ipaddress.IsEnabled = pData.type != (int)ProtocolMode.domain;
 
-            text_port.Text = pData.type == 3 ? "" : pData.port;
-            text_port.IsEnabled = pData.type != 3;
+            text_port.Text = pData.type == (int)ProtocolMode.domain ? "" : pData.port;
+            text_port.IsEnabled = pData.type != (int)ProtocolMode.domain;
 
             ShowDialog();
         }
@@ -97,9 +98,9 @@ namespace MiriDor.windows
             // Index 3 is domain resolution, which takes only a domain; the other protocol choices
             // take IP and port instead.
             int selectedindex = combobox_type.SelectedIndex;
-            text_domain.IsEnabled = selectedindex == 3;
-            text_ipaddress.IsEnabled = selectedindex != 3;
-            text_port.IsEnabled = selectedindex != 3;
+            text_domain.IsEnabled = selectedindex == (int)ProtocolMode.domain;
+            text_ipaddress.IsEnabled = selectedindex != (int)ProtocolMode.domain;
+            text_port.IsEnabled = selectedindex != (int)ProtocolMode.domain;
         }
 
         private void btn_save_Click(object sender, RoutedEventArgs e)
@@ -117,13 +118,13 @@ namespace MiriDor.windows
             }
             // Both checks return before any field of data is touched, so a rejected save leaves an
             // edited rule unchanged.
-            if (type == 3 && domain == "")
+            if (type == (int)ProtocolMode.domain && domain == "")
             {
                 CoreMessageHelper.Alert("请配置域名地址", "无虑包机");
                 return;
             }
             // A protocol rule needs at least one of IP or port; either one alone is accepted.
-            if (type < 3 && ipaddress == "" && port == "")
+            if (type < (int)ProtocolMode.domain && ipaddress == "" && port == "")
             {
                 CoreMessageHelper.Alert("请配置IP规则或端口规则", "无虑包机");
                 return;
@@ -131,17 +132,17 @@ namespace MiriDor.windows
 
             data.name = name;
             data.type = type;
-            data.typeShow = GetType(type);
+            data.typeShow = GetTypeShow(type);
             data.mode = mode;
-            data.modeShow = GetMode(mode);
+            data.modeShow = GetModeShow(mode);
             // Example: type 1 with an empty IP and port 443 gives ipaddressLimit false, an empty
             // ipaddress shown as -, portLimit true and port shown as 443. For type 3 the domain
             // goes into ipaddress with ipaddressLimit true and no port.
-            data.ipaddressLimit = type == 3 ? true : type < 3 && ipaddress != "" ? true : false;
-            data.ipaddress = type == 3 ? domain : data.ipaddressLimit ? ipaddress : "";
-            data.ipaddressShow = type == 3 ? domain : data.ipaddressLimit ? data.ipaddress : "-";
-            data.portLimit = type != 3 && type < 3 && port != "" ? true : false;
-            data.port = type == 3 ? "" : data.portLimit ? port : "";
+            data.ipaddressLimit = type == (int)ProtocolMode.domain ? true : type < (int)ProtocolMode.domain && ipaddress != "" ? true : false;
+            data.ipaddress = type == (int)ProtocolMode.domain ? domain : data.ipaddressLimit ? ipaddress : "";
+            data.ipaddressShow = type == (int)ProtocolMode.domain ? domain : data.ipaddressLimit ? data.ipaddress : "-";
+            data.portLimit = type != (int)ProtocolMode.domain && type < (int)ProtocolMode.domain && port != "" ? true : false;
+            data.port = type == (int)ProtocolMode.domain ? "" : data.portLimit ? port : "";
             data.portShow = data.portLimit ? port : "-";
 
             //如果是新增规则，提交后执行新增操作
@@ -166,24 +167,24 @@ namespace MiriDor.windows
         }
 
         /// <summary>
-        /// Maps the combobox index to the grid label, and any value outside 0 to 3 shows -. GetMode
-        /// does the same for 0 and 1.
+        /// Maps the combobox index to the grid label, and any value outside 0 to 3 shows -.
+        /// GetModeShow does the same for 0 and 1.
         /// </summary>
-        private string GetType(int pType)
+        private string GetTypeShow(int pType)
         {
-            if (pType == 0)
+            if (pType == (int)ProtocolMode.all)
             {
                 return "全部协议";
             }
-            else if (pType == 1)
+            else if (pType == (int)ProtocolMode.tcp)
             {
                 return "TCP协议";
             }
-            else if (pType == 2)
+            else if (pType == (int)ProtocolMode.udp)
             {
                 return "UDP协议";
             }
-            else if (pType == 3)
+            else if (pType == (int)ProtocolMode.domain)
             {
                 return "域名解析";
             }
@@ -193,7 +194,7 @@ namespace MiriDor.windows
             }
         }
 
-        private string GetMode(int pMode)
+        private string GetModeShow(int pMode)
         {
             if (pMode == 0)
             {

@@ -15,6 +15,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Input;
+using MiriDor.cores.StaticCall;
 using MiriDor.models;
 using MiriDor.windows;
 using System.Windows.Controls;
@@ -74,21 +75,21 @@ namespace MiriDor.windows
             LoadConfig();
         }
 
-        private string GetType(int pType)
+        private string GetTypeShow(int pType)
         {
-            if (pType == 0)
+            if (pType == (int)ProtocolMode.all)
             {
                 return "全部协议";
             }
-            else if (pType == 1)
+            else if (pType == (int)ProtocolMode.tcp)
             {
                 return "TCP协议";
             }
-            else if (pType == 2)
+            else if (pType == (int)ProtocolMode.udp)
             {
                 return "UDP协议";
             }
-            else if (pType == 3)
+            else if (pType == (int)ProtocolMode.domain)
             {
                 return "域名解析";
             }
@@ -98,7 +99,7 @@ namespace MiriDor.windows
             }
         }
 
-        private string GetMode(int pMode)
+        private string GetModeShow(int pMode)
         {
             if (pMode == 0)
             {
@@ -166,12 +167,12 @@ namespace MiriDor.windows
                 }
                 else
                 {
-                    string[] tmp = confArr[2].Split(':');
-                    ip = tmp[0];
-                    port = tmp[1];
+                    string[] ipPort = confArr[2].Split(':');
+                    ip = ipPort[0];
+                    port = ipPort[1];
                 }
 
-                NetworkFilterConfigData data = new NetworkFilterConfigData
+                return new NetworkFilterConfigData
                 {
                     RowIsCheck = false,
                     name = pName,
@@ -180,17 +181,16 @@ namespace MiriDor.windows
                     enableColor = "#008000",
                     index = pIndex,
                     type = type,
-                    typeShow = GetType(type),
+                    typeShow = GetTypeShow(type),
                     mode = mode,
-                    modeShow = GetMode(mode),
-                    ipaddressLimit = type == 3 ? true : ip == "" || ip == "0.0.0.0" ? false : true,
+                    modeShow = GetModeShow(mode),
+                    ipaddressLimit = type == (int)ProtocolMode.domain ? true : ip == "" || ip == "0.0.0.0" ? false : true,
                     ipaddress = ip,
                     ipaddressShow = ip == "0.0.0.0" ? "-" : ip,
-                    portLimit = type == 3 ? false : port == "" || port == "0" ? false : true,
-                    port = type == 3 ? "" : port == "" || port == "0" ? "" : port,
-                    portShow = type == 3 ? "-" : port == "" || port == "0" ? "-" : port
+                    portLimit = type == (int)ProtocolMode.domain ? false : port == "" || port == "0" ? false : true,
+                    port = type == (int)ProtocolMode.domain ? "" : port == "" || port == "0" ? "" : port,
+                    portShow = type == (int)ProtocolMode.domain ? "-" : port == "" || port == "0" ? "-" : port
                 };
-                return data;
             }
             catch
             {
@@ -198,9 +198,9 @@ namespace MiriDor.windows
             }
         }
 
-        private string ParseCondition(NetworkFilterConfigData pData)
+        private string FormatCondition(NetworkFilterConfigData pData)
         {
-            return string.Format("{0},{1},{2}\r\n", pData.type, pData.mode, (pData.type != 3 && !pData.ipaddressLimit || pData.ipaddress == "" ? "0.0.0.0" : pData.ipaddress) + (pData.portLimit ? ":" + pData.port : ""));
+            return string.Format("{0},{1},{2}\r\n", pData.type, pData.mode, (pData.type != (int)ProtocolMode.domain && !pData.ipaddressLimit || pData.ipaddress == "" ? "0.0.0.0" : pData.ipaddress) + (pData.portLimit ? ":" + pData.port : ""));
         }
 
         //加载配置文件
@@ -433,7 +433,7 @@ namespace MiriDor.windows
             try
             {
                 // The JSON file keeps every rule, including disabled ones, so they can be edited
-                // later; the plain file gets only enabled rules, one ParseCondition line each.
+                // later; the plain file gets only enabled rules, one FormatCondition line each.
                 string json_path = CoreConfig.localDirectory + "NetworkFilterConfig.dat";
                 string conf_path = CoreConfig.localDirectory + "NetworkFilter.dat";
                 //保存为JSON配置文件
@@ -445,7 +445,7 @@ namespace MiriDor.windows
                 var list = GridList.Where(w => w.enable == true).ToList();
                 foreach (var pData in list)
                 {
-                    data += ParseCondition(pData);
+                    data += FormatCondition(pData);
                 }
                 // If no rule is enabled, an empty plain file is written.
                 File.WriteAllText(conf_path, data);
@@ -490,8 +490,8 @@ namespace MiriDor.windows
                         // Lines are split on CRLF only. A line parseRule cannot read, such as a
                         // trailing empty one whose type fails to convert, yields null and is
                         // skipped.
-                        string[] tmp = json.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-                        foreach (string pRule in tmp)
+                        string[] lines = json.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                        foreach (string pRule in lines)
                         {
                             index++;
                             NetworkFilterConfigData rule = parseRule(pRule, data.name, index);
