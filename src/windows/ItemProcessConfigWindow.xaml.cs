@@ -338,16 +338,16 @@ namespace MiriDor.windows
 
                     if (rows.Count == 0)
                     {
-                        this.Dispatcher.Invoke((Action)(() =>
+                        this.Dispatcher.Invoke(() =>
                         {
                             btn_search.IsEnabled = true;
                             ListBox_item_process.Items.Clear();
                             ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem() { Content = "未查询到项目信息", Tag = "", IsEnabled = false });
-                        }));
+                        });
                     }
                     else
                     {
-                        this.Dispatcher.Invoke((Action)(() =>
+                        this.Dispatcher.Invoke(() =>
                         {
                             btn_search.IsEnabled = true;
 
@@ -360,28 +360,28 @@ namespace MiriDor.windows
                                 // Tag instead.
                                 ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem() { Content = row.ItemName, Tag = row });
                             }
-                        }));
+                        });
                     }
                 }
                 else
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         btn_search.IsEnabled = true;
                         ListBox_item_process.Items.Clear();
                         ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem() { Content = "查询失败，执行错误[{0}]".TryFormat(response.result), Tag = "" });
-                    }));
+                    });
                 }
 
             }
             catch (Exception ex)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     btn_search.IsEnabled = true;
                     ListBox_item_process.Items.Clear();
                     ListBox_item_process.Items.Add(new System.Windows.Controls.ListBoxItem() { Content = "查询失败，执行错误[{0}]".TryFormat(ex.Message), Tag = "" });
-                }));
+                });
             }
         }
 
@@ -708,9 +708,9 @@ namespace MiriDor.windows
         /// </summary>
         private void btn_custom_normal_add_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                ProcessNormalListAdd(System.IO.Path.GetFileName(openFileDialog1.FileName));
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                ProcessNormalListAdd(System.IO.Path.GetFileName(openFileDialog.FileName));
         }
 
         /// <summary>
@@ -733,8 +733,8 @@ namespace MiriDor.windows
                 foreach (string item in pDelItem)
                 {
                     //删除关联
-                    ProcessNormalList.Remove(item.ToString());
-                    listbox_normal.Items.Remove(item.ToString());
+                    ProcessNormalList.Remove(item);
+                    listbox_normal.Items.Remove(item);
                 }
             }
             else
@@ -816,9 +816,9 @@ namespace MiriDor.windows
         /// </summary>
         private void btn_custom_release_add_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                ProcessReleaseListAdd(System.IO.Path.GetFileName(openFileDialog1.FileName));
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                ProcessReleaseListAdd(System.IO.Path.GetFileName(openFileDialog.FileName));
         }
 
         /// <summary>
@@ -841,8 +841,8 @@ namespace MiriDor.windows
                 foreach (string item in pDelItem)
                 {
                     //删除关联
-                    ProcessReleaseList.Remove(item.ToString());
-                    listbox_release.Items.Remove(item.ToString());
+                    ProcessReleaseList.Remove(item);
+                    listbox_release.Items.Remove(item);
                 }
             }
             else
@@ -918,9 +918,9 @@ namespace MiriDor.windows
 
         private void btn_custom_exclude_add_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                ProcessExcludeListAdd(System.IO.Path.GetFileName(openFileDialog1.FileName));
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                ProcessExcludeListAdd(System.IO.Path.GetFileName(openFileDialog.FileName));
         }
 
         /// <summary>
@@ -943,8 +943,8 @@ namespace MiriDor.windows
                 foreach (string item in pDelItem)
                 {
                     //删除关联
-                    ProcessExcludeList.Remove(item.ToString());
-                    listbox_exclude.Items.Remove(item.ToString());
+                    ProcessExcludeList.Remove(item);
+                    listbox_exclude.Items.Remove(item);
                 }
             }
             else
@@ -1031,17 +1031,17 @@ namespace MiriDor.windows
         /// <summary>
         /// Opens a separate window for typed names and passes this window to it.
         /// </summary>
-        private void btn_custom_normal_add2_Click(object sender, RoutedEventArgs e)
+        private void btn_custom_normal_input_Click(object sender, RoutedEventArgs e)
         {
             new ItemProcessAddWindow().OpenForNormal(this);
         }
 
-        private void btn_custom_release_add2_Click(object sender, RoutedEventArgs e)
+        private void btn_custom_release_input_Click(object sender, RoutedEventArgs e)
         {
             new ItemProcessAddWindow().OpenForRelease(this);
         }
 
-        private void btn_custom_exclude_add2_Click(object sender, RoutedEventArgs e)
+        private void btn_custom_exclude_input_Click(object sender, RoutedEventArgs e)
         {
             new ItemProcessAddWindow().OpenForExclude(this);
         }
