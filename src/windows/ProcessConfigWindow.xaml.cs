@@ -353,9 +353,9 @@ namespace MiriDor.windows
             {
                 // The query runs off the UI thread so the window stays responsive while the
                 // request waits.
-                System.Threading.Thread td = new System.Threading.Thread(ItemProcessQueryThread);
+                System.Threading.Thread thread = new System.Threading.Thread(ItemProcessQueryThread);
 
-                td.Start(key);
+                thread.Start(key);
             }
         }
 
@@ -399,7 +399,7 @@ namespace MiriDor.windows
             string strProcessList = (string)curItem.Tag;
             // The preset is lowercased before splitting, so its entries match the lowercase
             // mirrors directly.
-            string[] arr = strProcessList.ToLower().Split(',');
+            string[] processes = strProcessList.ToLower().Split(',');
 
             //清空旧的
             if (isClearOld)
@@ -413,7 +413,7 @@ namespace MiriDor.windows
             //整理并添加
             int num = 0;
 
-            foreach (string item in arr)
+            foreach (string item in processes)
             {
                 // Entries with "::" are only kept when they contain "f::", and then go to the
                 // release list with the prefix. For example, "a.exe,f::b.exe,x::c.exe" adds a.exe
@@ -555,14 +555,14 @@ namespace MiriDor.windows
                 // Removing CR first lets both CRLF and LF line endings split cleanly on '\n'.
                 srcContent = srcContent.Replace("\r", "");
 
-                string[] arr = srcContent.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] lines = srcContent.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
-                foreach (string item in arr)
+                foreach (string item in lines)
                 {
-                    string[] arr1 = item.Split(',');
+                    string[] fields = item.Split(',');
 
                     //单个进程名
-                    string processName = arr1[0];
+                    string processName = fields[0];
 
                     if (!this.ProcessList.Contains(processName.ToLower()))
                     {
@@ -573,11 +573,11 @@ namespace MiriDor.windows
                     }
                 }
             }
-            catch(Exception x)
+            catch(Exception ex)
             {
                 // Download and parse failures are reported in an error dialog and leave the lists
                 // as they were up to the failing line.
-                CoreMessageHelper.Error("添加模拟器进程失败\r\n" + x.Message, "无虑包机");
+                CoreMessageHelper.Error("添加模拟器进程失败\r\n" + ex.Message, "无虑包机");
             }
         }
 
@@ -596,9 +596,9 @@ namespace MiriDor.windows
 
             if (this.IsChange)
             {
-                var vArr = new List<string>();
+                var rules = new List<string>();
 
-                vArr.AddRange(ProcessList);
+                rules.AddRange(ProcessList);
 
                 if (ProcessReleaseList.Count > 0)
                 {
@@ -607,13 +607,13 @@ namespace MiriDor.windows
                         // Release names get the "f::" prefix only when they lack it. "f::a.exe"
                         // stays as it is, and dropped "b.exe" becomes "f::b.exe", so InitData can
                         // split the saved rules again.
-                        vArr.Add(item.StartsWith("f::") ? item : ClassExtend.TryFormat("f::{0}", item));
+                        rules.Add(item.StartsWith("f::") ? item : ClassExtend.TryFormat("f::{0}", item));
                     }
                 }
 
                 // For example, normal ["x.exe"] and release ["f::a.exe","b.exe"] give
                 // "x.exe,f::a.exe,f::b.exe".
-                string strProcesses = string.Join(",", vArr);
+                string strProcesses = string.Join(",", rules);
 
                 //保存
                 APIResponseData response = APIRequest.SaveProcess(strProcesses);
@@ -624,10 +624,10 @@ namespace MiriDor.windows
                 if (response.result == 0)
                 {
                     CoreRun.ProcessRuleList.Clear();
-                    CoreRun.ProcessRuleList.AddRange(vArr);
+                    CoreRun.ProcessRuleList.AddRange(rules);
 
                     CoreConfig.proxyProcessNameList.Clear();
-                    CoreConfig.proxyProcessNameList.AddRange(vArr);
+                    CoreConfig.proxyProcessNameList.AddRange(rules);
 
                     // Writes the updated name list to local storage, so the rules that were just
                     // accepted are also kept locally.
