@@ -166,21 +166,21 @@ namespace MiriDor.windows
         /// <summary>
         /// Url窗口
         /// </summary>
-        public void Open(string pNoticTitle, string pNoticContent, string pUrl, string pUtlBtnText = "查看详情", int pAutoTimeout = 0, string pTitle = "系统提醒")
+        public void Open(string pNoticTitle, string pNoticContent, string pUrl, string pUrlBtnText = "查看详情", int pAutoTimeout = 0, string pTitle = "系统提醒")
         {
-            var utlBtn = new Button();
-            utlBtn.Content = pUtlBtnText;
-            utlBtn.Style = (Style)this.FindResource("btn_primary");
+            var urlBtn = new Button();
+            urlBtn.Content = pUrlBtnText;
+            urlBtn.Style = (Style)this.FindResource("btn_primary");
             // The handler captures pUrl, and clicking opens it and dismisses the notice in one
             // step.
-            utlBtn.Click += (object sender, RoutedEventArgs e) =>
+            urlBtn.Click += (object sender, RoutedEventArgs e) =>
             {
                 CoreHelper.OpenUrl(pUrl);
                 Close();                //关闭当前窗口
             };
 
             var buttons = new List<Button>();
-            buttons.Add(utlBtn);
+            buttons.Add(urlBtn);
 
             // Passes true so the close button always stays visible on link notices.
             Open(pNoticTitle, pNoticContent, pAutoTimeout, pTitle, buttons, true);
